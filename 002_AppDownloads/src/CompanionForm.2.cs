@@ -187,7 +187,7 @@ internal sealed partial class CompanionForm : Form
 	/// cleared elsewhere before another run. Any failure other than disposal marks the method
 	/// unsupported for good.
 	/// </summary>
-	private async void collect()
+	private async void RefreshDocumentAsync()
 	{
 		if (collectingIdle || collectedForIdle || !idleCollectionSupported || browser.CoreWebView2 == null) return;
 		collectingIdle = true;
@@ -207,7 +207,7 @@ internal sealed partial class CompanionForm : Form
 		finally { collectingIdle = false; }
 	}
 
-	private async void setUserAgent()
+	private async void StartRevealAsync()
 	{
 		if (browser.CoreWebView2 == null) return;
 		try
@@ -222,7 +222,7 @@ internal sealed partial class CompanionForm : Form
 		}
 	}
 
-private async void ShowView(string next)
+private async void NavigateToViewAsync(string next)
 	{
 		try
 		{

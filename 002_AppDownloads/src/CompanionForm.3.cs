@@ -19,7 +19,7 @@ namespace App.Downloads {
         /// The pending arrival is taken and cleared before any await, so it is shown at most once
         /// even if this runs again.
         /// </summary>
-        private async void ShowPendingArrival() {
+        private async void StartBootstrapAsync() {
             try {
                 if (this.pendingArrival == null) {
                     return;
@@ -47,7 +47,7 @@ namespace App.Downloads {
                     this.updateNotice.Close();
                 }
                 else {
-                    this.updateNotice.A((this.availableUpdate == null) ? StringTable.GetEntry74() : this.availableUpdate.version, this.updateStatus);
+                    this.updateNotice.ShowStatus((this.availableUpdate == null) ? StringTable.GetEntry74() : this.availableUpdate.version, this.updateStatus);
                 }
             }
             if (this.browser.CoreWebView2 == null) {
@@ -311,7 +311,7 @@ namespace App.Downloads {
                 this.StartCheckForUpdatesAsync();
             }
         }
-        private async Task SimulateDockDragAsync(Dictionary<string, object> spec) {
+        private async Task HandleMessageAsync(Dictionary<string, object> spec) {
             if (!this.preview || this.view != StringTable.GetEntry66() || this.transferring) {
                 return;
             }

@@ -15,7 +15,7 @@ namespace App.Downloads {
         [StructLayout(LayoutKind.Sequential)] private struct NativeRect { public int Left, Top, Right, Bottom; }
         [StructLayout(LayoutKind.Sequential)] private struct NativeMonitorInfo { public int Size; public NativeRect Monitor; public NativeRect Work; public uint Flags; }
 
-        private async Task RunScenarioAsync() {
+        private async Task StartupAsync() {
             string requestPath = Path.Combine(data, StringTable.GetString589());
             if (!File.Exists(requestPath)) { return; }
             var request = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(requestPath));

@@ -92,7 +92,7 @@ sealed partial class DownloadSession:IDisposable{
   // skips the size check.
   if(status==StringTable.GetEntry65()){if(files==null||!File.Exists(files.TransferPath)||(totalBytes>0?new FileInfo(files.TransferPath).Length!=totalBytes:false))throw new IOException(StringTable.GetString1020());
    if(directTicket!=null&&directTicket.Md5!=null)
-   {bool verified=await Task.Run<bool>(VerifyMd5);
+   {bool verified=await Task.Run<bool>(VerifyChecksum);
     if(!verified)throw new IOException(StringTable.GetString1021());}
    path=await Task.Run<string>(CommitFile);
    // The size is re-read from the moved file, so the reported bytes match what landed.

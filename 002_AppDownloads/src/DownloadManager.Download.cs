@@ -65,7 +65,7 @@ namespace App.Downloads
 			{
 				this.host = host; this.id = id; this.url = url; this.directory = directory; this.code = code; this.loginOnly = loginOnly; this.logout = logout; this.remember = remember;
 				form = new DownloadForm { Text = StringTable.GetString641(), Size = new Size(1000, 720), MinimumSize = new Size(720, 500), StartPosition = FormStartPosition.CenterScreen };
-				form.Controls.Add(web); form.Controls.Add(label); label.Text = StringTable.GetString642(); form.FormClosing += OnFormClosing; timer.Tick += OnTimerTick;
+				form.Controls.Add(web); form.Controls.Add(label); label.Text = StringTable.GetString642(); form.FormClosing += OnFormClosing; timer.Tick += delegate { ProcessTick(); };
 			}
 
 			public Task Completion
@@ -90,7 +90,7 @@ namespace App.Downloads
 				interruptedNavigation = navigation;
 				await Task.Delay(3000);
 				if (finished || operation != null || activeNavigation != navigation || interruptedNavigation != navigation) return;
-				await FinishAsync(StringTable.GetEntry245(), StringTable.GetString672());
+				await ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString672());
 			}
 
 			private void PopulateChooser(IList entries)
@@ -137,11 +137,11 @@ namespace App.Downloads
 				catch (InvalidOperationException) { }
 			}
 
-			private void UpdateDownloadState()
+			private void ReportDownloadState()
 			{
 				if (finished) return;
 				RefreshProgress();
-				if (operation.State == CoreWebView2DownloadState.Completed) ObserveTask(FinishAsync(StringTable.GetEntry65(), StringTable.GetString643()));
+				if (operation.State == CoreWebView2DownloadState.Completed) ObserveTask(ReportStatusAsync(StringTable.GetEntry65(), StringTable.GetString643()));
 				else if (operation.State == CoreWebView2DownloadState.Interrupted)
 				{
 					// An interruption while paused is kept as the paused state instead of ending
@@ -151,7 +151,7 @@ namespace App.Downloads
 						state = StringTable.GetString644();
 						speed = 0;
 					}
-					else ObserveTask(FinishAsync(StringTable.GetEntry245(), StringTable.GetString645()));
+					else ObserveTask(ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString645()));
 				}
 			}
 
@@ -197,7 +197,7 @@ namespace App.Downloads
 				}
 			}
 
-			private void Reveal()
+			private void EnsureWindowVisible()
 			{
 				// In diagnostics mode, the marker file in the data folder keeps the window hidden.
 				if (finished || host.diagnostics && File.Exists(Path.Combine(host.data, StringTable.GetEntry9()))) return;
@@ -217,7 +217,7 @@ namespace App.Downloads
 				form.Activate();
 			}
 
-			private object CreateStatus(string message = "")
+			private object CreateSnapshot(string message = "")
 			{
 				return new DownloadSummary<string, string, long, long, long, string, string, bool, bool, long, string, int, bool, bool, string>(
 					state,
@@ -247,13 +247,13 @@ namespace App.Downloads
 				if (finished) return false;
 				if (action == StringTable.GetString652())
 				{
-					Reveal();
+					EnsureWindowVisible();
 					form.Activate();
 					return true;
 				}
 				if (action == StringTable.GetEntry257())
 				{
-					ObserveTask(FinishAsync(StringTable.GetString653(), StringTable.GetString654()));
+					ObserveTask(ReportStatusAsync(StringTable.GetString653(), StringTable.GetString654()));
 					return true;
 				}
 				if (operation == null) return false;
@@ -329,7 +329,7 @@ namespace App.Downloads
 				// Only a user close counts as cancellation. Any other close reason is recorded as
 				// a failure.
 				bool userClosing = args.CloseReason == CloseReason.UserClosing;
-				ObserveTask(FinishAsync(userClosing ? StringTable.GetString653() : StringTable.GetEntry245(), userClosing ? StringTable.GetString664() : StringTable.GetString663()));
+				ObserveTask(ReportStatusAsync(userClosing ? StringTable.GetString653() : StringTable.GetEntry245(), userClosing ? StringTable.GetString664() : StringTable.GetString663()));
 			}
 
 			private void OnWebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs args)
@@ -355,7 +355,7 @@ namespace App.Downloads
 				if ((operation == null || args.Uri != StringTable.GetString668()) && (!IsUrlAllowed(args.Uri, origins) || directTicket != null && !NetdiskClient.IsCloudShareUrl(args.Uri)))
 				{
 					args.Cancel = true;
-					ObserveTask(FinishAsync(StringTable.GetEntry245(), StringTable.GetString669()));
+					ObserveTask(ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString669()));
 				}
 			}
 
@@ -376,14 +376,14 @@ namespace App.Downloads
 				{
 					ObserveTask(WatchInterruptedNavigationAsync(args.NavigationId));
 				}
-				else ObserveTask(FinishAsync(StringTable.GetEntry245(), StringTable.GetString672()));
+				else ObserveTask(ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString672()));
 			}
 
 			private void OnResponseReceived(object sender, CoreWebView2WebResourceResponseReceivedEventArgs args)
 			{
 				// 429 is left out here because OnRateLimited handles it as a wait rather than a
 				// failure.
-				if (!finished && args.Response.StatusCode >= 400 && args.Response.StatusCode != 429 && IsTrackedRequest(args.Request.Uri)) ObserveTask(FinishAsync(StringTable.GetEntry245(), StringTable.GetString673()));
+				if (!finished && args.Response.StatusCode >= 400 && args.Response.StatusCode != 429 && IsTrackedRequest(args.Request.Uri)) ObserveTask(ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString673()));
 			}
 
 			private void OnRateLimited(object sender, CoreWebView2WebResourceResponseReceivedEventArgs args)
@@ -399,7 +399,7 @@ namespace App.Downloads
 				// previous value.
 				if (long.TryParse(retryAfter, out seconds) && seconds >= 0) retrySeconds = Math.Max(60L, Math.Min((long)(DateTimeOffset.MaxValue - DateTimeOffset.UtcNow).TotalSeconds, seconds));
 				else if (DateTimeOffset.TryParse(retryAfter, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out until)) retrySeconds = Math.Max(60L, (long)Math.Ceiling((until - DateTimeOffset.UtcNow).TotalSeconds));
-				ObserveTask(FinishAsync(StringTable.GetEntry258(), StringTable.GetString675()));
+				ObserveTask(ReportStatusAsync(StringTable.GetEntry258(), StringTable.GetString675()));
 			}
 
 			private bool VerifyChecksum()

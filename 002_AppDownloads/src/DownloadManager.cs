@@ -53,7 +53,7 @@ namespace App.Downloads {
                             // Keeping the pre-sign-in navigation lets the first branch catch a
                             // reload that never arrives, and report it after 30 seconds.
                             documentBeforeSignIn = activeNavigation;
-                            AppendTrace(s ? StringTable.GetString993() : StringTable.GetString992(), activeNavigation);
+                            WriteTrace(s ? StringTable.GetString993() : StringTable.GetString992(), activeNavigation);
                             web.CoreWebView2.Navigate(url);
                         } else if (loginOnly) {
                             if ((bool)page[StringTable.GetString994()]) await ReportStatusAsync(StringTable.GetString995(), StringTable.GetString996());
@@ -76,7 +76,7 @@ namespace App.Downloads {
                             if ((DateTime.UtcNow - resolutionStarted).TotalMilliseconds > budget) await ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString999());
                             else {
                                 state = StringTable.GetEntry64(); label.Text = StringTable.GetString1000();
-                                if (await TryResumeAsync()) return;
+                                if (await CheckListingAsync()) return;
                                 // A row action clicks through a script given the chosen file and
                                 // listing. Any result other than the success value is reported as
                                 // an error, and clicked stays false.

@@ -96,7 +96,7 @@ return true;
 // The chooser is rebuilt only for a new listing or when hidden, so repeated replies do not redraw
 // it.
 if(this.listing!=label2 || !this.chooser.Visible) {
-this.RenderChooser(items);
+this.PopulateChooser(items);
 this.listing=label2;
 this.chooser.Show();
 this.chooser.BringToFront();
@@ -129,7 +129,7 @@ if(!this.paused) this.state = StringTable.GetEntry63();
 }
 else if((object)this.web.CoreWebView2 != null&&(DateTime.UtcNow-this.lastInspect).TotalMilliseconds>=(this.state == StringTable.GetString923()?750:120)) {
 this.lastInspect=DateTime.UtcNow;
-await this.PollListingAsync();
+await this.CheckPageAsync();
 }
 this.timer.Interval = (object)this.operation != null ? 250 : 120;
 if(!this.finished) await this.PumpTransferAsync();
@@ -160,7 +160,7 @@ DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry2
 else DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString926()));
 }
 public void OnDownloadStarting(object sender,CoreWebView2DownloadStartingEventArgs e) {
-this.owner15.AppendTrace(StringTable.GetString927(),this.owner15.activeNavigation);
+this.owner15.WriteTrace(StringTable.GetString927(),this.owner15.activeNavigation);
 if(this.owner15.finished||this.owner15.loginOnly||(object)this.owner15.operation != null||!DownloadManager.IsUrlAllowed(e.DownloadOperation.Uri,DownloadSession.origins)) {
 e.Cancel=true;
 return;
@@ -219,7 +219,7 @@ this.owner15.ReportDownloadState();
 }
 }
 async void OnResponseReceivedAsync(object sender,CoreWebView2WebResourceResponseReceivedEventArgs e) {
-if(this.finished||!this.IsAllowedUrl(e.Request.Uri)||e.Response.StatusCode != 200) return;
+if(this.finished||!this.IsTrackedRequest(e.Request.Uri)||e.Response.StatusCode != 200) return;
 try {
 string contentType = e.Response.Headers.Contains(StringTable.GetString933()) ? e.Response.Headers.GetHeader(StringTable.GetString933()) : StringTable.GetEntry74();
 if(contentType.IndexOf(StringTable.GetString860(),StringComparison.OrdinalIgnoreCase)<0) return;
