@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Web.Script.Serialization;
+using App.Resources;
 
 namespace App.Downloads {
     /// <summary>
@@ -9,9 +11,9 @@ namespace App.Downloads {
         internal static string Serialize(object value) { return Create().Serialize(value); }
         internal static T Deserialize<T>(string text) { return Create().Deserialize<T>(text); }
     }
-    /// <summary>Serialized as the type and HRESULT of a failure.</summary>
-    internal sealed class HResultPair<T1,T2>{public T1 type{get;}public T2 hresult{get;}
-        public HResultPair(T1 type,T2 hresult){this.type=type;this.hresult=hresult;}}
+    /// <summary>Serialized as the type name and HRESULT of a failure, named as the tick's failure record names them.</summary>
+    internal sealed class HResultPair<T1,T2>{public T1 name{get;}public T2 code{get;}
+        public HResultPair(T1 name,T2 code){this.name=name;this.code=code;}}
     /// <summary>Serialized as the time from a click to the view change.</summary>
     internal sealed class InteractionTiming<T1,T2,T3>{public T1 milliseconds{get;}public T2 view{get;}public T3 doubleClickTime{get;}
         public InteractionTiming(T1 milliseconds,T2 view,T3 doubleClickTime){this.milliseconds=milliseconds;this.view=view;this.doubleClickTime=doubleClickTime;}}
@@ -27,27 +29,35 @@ namespace App.Downloads {
     /// <summary>Serialized as a transfer between two views.</summary>
     internal sealed class BlitTransition<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11,T12>{public T1 from{get;}public T2 to{get;}public T3 geometric{get;}public T4 sourceX{get;}public T5 sourceY{get;}public T6 sourceWidth{get;}public T7 sourceHeight{get;}public T8 targetX{get;}public T9 targetY{get;}public T10 targetWidth{get;}public T11 targetHeight{get;}public T12 duration{get;}
         public BlitTransition(T1 from,T2 to,T3 geometric,T4 sourceX,T5 sourceY,T6 sourceWidth,T7 sourceHeight,T8 targetX,T9 targetY,T10 targetWidth,T11 targetHeight,T12 duration){this.from=from;this.to=to;this.geometric=geometric;this.sourceX=sourceX;this.sourceY=sourceY;this.sourceWidth=sourceWidth;this.sourceHeight=sourceHeight;this.targetX=targetX;this.targetY=targetY;this.targetWidth=targetWidth;this.targetHeight=targetHeight;this.duration=duration;}}
-    /// <summary>Serialized as one transition sent to the page.</summary>
-    internal sealed class TransitionInfo<T1,T2,T3,T4,T5,T6,T7>{public T1 token{get;}public T2 view{get;}public T3 from{get;}public T4 source{get;}public T5 target{get;}public T6 phase{get;}public T7 duration{get;}
-        public TransitionInfo(T1 token,T2 view,T3 from,T4 source,T5 target,T6 phase,T7 duration){this.token=token;this.view=view;this.from=from;this.source=source;this.target=target;this.phase=phase;this.duration=duration;}}
-    /// <summary>Serialized as a transition with its arrival.</summary>
-    internal sealed class TransitionStep<T1,T2,T3,T4,T5,T6,T7,T8>{public T1 token{get;}public T2 view{get;}public T3 from{get;}public T4 arrival{get;}public T5 source{get;}public T6 target{get;}public T7 phase{get;}public T8 duration{get;}
-        public TransitionStep(T1 token,T2 view,T3 from,T4 arrival,T5 source,T6 target,T7 phase,T8 duration){this.token=token;this.view=view;this.from=from;this.arrival=arrival;this.source=source;this.target=target;this.phase=phase;this.duration=duration;}}
-    /// <summary>Serialized as a view's frame in the page.</summary>
-    internal sealed class Placement<T1,T2,T3,T4,T5,T6>{public T1 left{get;}public T2 top{get;}public T3 width{get;}public T4 height{get;}public T5 radius{get;}public T6 tilt{get;}
-        public Placement(T1 left,T2 top,T3 width,T4 height,T5 radius,T6 tilt){this.left=left;this.top=top;this.width=width;this.height=height;this.radius=radius;this.tilt=tilt;}}
+    /// <summary>
+    /// One transition sent to the page, under the keys of the arrival it pairs with: the view
+    /// (read back when the script is run), its token, the view it leaves, the target frame, the
+    /// phase and the duration; the source frame has no such key.
+    /// </summary>
+    internal sealed class TransitionInfo<T1,T2,T3,T4,T5,T6,T7> : Dictionary<string,object>{
+        public TransitionInfo(T1 token,T2 view,T3 from,T4 source,T5 target,T6 phase,T7 duration){Add(StringTable.GetEntry124(),token);Add(StringTable.GetString550(),view);Add(StringTable.GetString566(),from);Add("source",source);Add(StringTable.GetString567(),target);Add(StringTable.GetString568(),phase);Add(StringTable.GetString570(),duration);}}
+    /// <summary>
+    /// A transition with its arrival, keyed as TransitionInfo.
+    /// </summary>
+    internal sealed class TransitionStep<T1,T2,T3,T4,T5,T6,T7,T8> : Dictionary<string,object>{
+        public TransitionStep(T1 token,T2 view,T3 from,T4 arrival,T5 source,T6 target,T7 phase,T8 duration){Add(StringTable.GetEntry124(),token);Add(StringTable.GetString550(),view);Add(StringTable.GetString566(),from);Add("arrival",arrival);Add("source",source);Add(StringTable.GetString567(),target);Add(StringTable.GetString568(),phase);Add(StringTable.GetString570(),duration);}}
+    /// <summary>
+    /// A view's frame in the page, under the keys BuildBoundsMessage gives a frame.
+    /// </summary>
+    internal sealed class Placement<T1,T2,T3,T4,T5,T6> : Dictionary<string,object>{
+        public Placement(T1 left,T2 top,T3 width,T4 height,T5 radius,T6 tilt){Add(StringTable.GetEntry95(),left);Add(StringTable.GetEntry96(),top);Add(StringTable.GetEntry97(),width);Add(StringTable.GetEntry98(),height);Add(StringTable.GetEntry99(),radius);Add(StringTable.GetEntry100(),tilt);}}
     /// <summary>Serialized as a finished renderer recovery.</summary>
     internal sealed class RecoveryReport<T1,T2,T3,T4>{public T1 ready{get;}public T2 rebuilt{get;}public T3 recoveries{get;}public T4 elapsed{get;}
         public RecoveryReport(T1 ready,T2 rebuilt,T3 recoveries,T4 elapsed){this.ready=ready;this.rebuilt=rebuilt;this.recoveries=recoveries;this.elapsed=elapsed;}}
     /// <summary>Serialized as a failed renderer recovery.</summary>
-    internal sealed class RecoveryError<T1,T2,T3>{public T1 ready{get;}public T2 type{get;}public T3 hresult{get;}
-        public RecoveryError(T1 ready,T2 type,T3 hresult){this.ready=ready;this.type=type;this.hresult=hresult;}}
+    internal sealed class RecoveryError<T1,T2,T3>{public T1 ready{get;}public T2 name{get;}public T3 code{get;}
+        public RecoveryError(T1 ready,T2 name,T3 code){this.ready=ready;this.name=name;this.code=code;}}
     /// <summary>Serialized as a view restored after recovery.</summary>
-    internal sealed class StageResult<T1,T2,T3,T4>{public T1 ok{get;}public T2 stage{get;}public T3 hresult{get;}public T4 view{get;}
-        public StageResult(T1 ok,T2 stage,T3 hresult,T4 view){this.ok=ok;this.stage=stage;this.hresult=hresult;this.view=view;}}
+    internal sealed class StageResult<T1,T2,T3,T4>{public T1 ok{get;}public T2 stage{get;}public T3 code{get;}public T4 view{get;}
+        public StageResult(T1 ok,T2 stage,T3 code,T4 view){this.ok=ok;this.stage=stage;this.code=code;this.view=view;}}
     /// <summary>Serialized as a view that could not be restored.</summary>
-    internal sealed class StageError<T1,T2>{public T1 stage{get;}public T2 hresult{get;}
-        public StageError(T1 stage,T2 hresult){this.stage=stage;this.hresult=hresult;}}
+    internal sealed class StageError<T1,T2>{public T1 stage{get;}public T2 code{get;}
+        public StageError(T1 stage,T2 code){this.stage=stage;this.code=code;}}
     /// <summary>Serialized as a reply to a control request.</summary>
     internal sealed class StatusValue<T1,T2>{public T1 status{get;}public T2 ok{get;}
         public StatusValue(T1 status,T2 ok){this.status=status;this.ok=ok;}}
@@ -57,7 +67,7 @@ namespace App.Downloads {
     /// <summary>Serialized as a choice sent to the share page.</summary>
     internal sealed class VerifiedSignature<T1,T2,T3>{public T1 file{get;}public T2 listing{get;}public T3 resend{get;}
         public VerifiedSignature(T1 file,T2 listing,T3 resend){this.file=file;this.listing=listing;this.resend=resend;}}
-    /// <summary>Serialized as a download session's snapshot.</summary>
-    internal sealed class DownloadSummary<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11,T12,T13,T14,T15>{public T1 state{get;}public T2 message{get;}public T3 bytes{get;}public T4 totalBytes{get;}public T5 speed{get;}public T6 name{get;}public T7 path{get;}public T8 resumable{get;}public T9 cleanupPending{get;}public T10 retrySeconds{get;}public T11 route{get;}public T12 requests{get;}public T13 accountReadable{get;}public T14 fixture{get;}public T15 downloadHost{get;}
-        public DownloadSummary(T1 state,T2 message,T3 bytes,T4 totalBytes,T5 speed,T6 name,T7 path,T8 resumable,T9 cleanupPending,T10 retrySeconds,T11 route,T12 requests,T13 accountReadable,T14 fixture,T15 downloadHost){this.state=state;this.message=message;this.bytes=bytes;this.totalBytes=totalBytes;this.speed=speed;this.name=name;this.path=path;this.resumable=resumable;this.cleanupPending=cleanupPending;this.retrySeconds=retrySeconds;this.route=route;this.requests=requests;this.accountReadable=accountReadable;this.fixture=fixture;this.downloadHost=downloadHost;}}
+    /// <summary>Serialized as a download session's snapshot, named as its diagnostics report names the same values.</summary>
+    internal sealed class DownloadSummary<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11,T12,T13,T14,T15>{public T1 status{get;}public T2 message{get;}public T3 bytes{get;}public T4 totalBytes{get;}public T5 speed{get;}public T6 name{get;}public T7 path{get;}public T8 resumable{get;}public T9 cleanupPending{get;}public T10 retrySeconds{get;}public T11 transferHost{get;}public T12 directRequests{get;}public T13 accountReadable{get;}public T14 fixtureTicket{get;}public T15 downloadHost{get;}
+        public DownloadSummary(T1 status,T2 message,T3 bytes,T4 totalBytes,T5 speed,T6 name,T7 path,T8 resumable,T9 cleanupPending,T10 retrySeconds,T11 transferHost,T12 directRequests,T13 accountReadable,T14 fixtureTicket,T15 downloadHost){this.status=status;this.message=message;this.bytes=bytes;this.totalBytes=totalBytes;this.speed=speed;this.name=name;this.path=path;this.resumable=resumable;this.cleanupPending=cleanupPending;this.retrySeconds=retrySeconds;this.transferHost=transferHost;this.directRequests=directRequests;this.accountReadable=accountReadable;this.fixtureTicket=fixtureTicket;this.downloadHost=downloadHost;}}
 }
