@@ -7,9 +7,9 @@ namespace App.Downloads {
     /// JSON in and out for the companion's files and messages; lengths up to 2000000 characters.
     /// </summary>
     internal static class JsonCodec {
-        private static JavaScriptSerializer Create() { return new JavaScriptSerializer { MaxJsonLength = 2000000 }; }
-        internal static string Serialize(object value) { return Create().Serialize(value); }
-        internal static T Deserialize<T>(string text) { return Create().Deserialize<T>(text); }
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2000000 };
+        internal static string Serialize(object value) { return Json.Serialize(value); }
+        internal static T Deserialize<T>(string text) { return Json.Deserialize<T>(text); }
     }
     /// <summary>Serialized as the type name and HRESULT of a failure, named as the tick's failure record names them.</summary>
     internal sealed class HResultPair<T1,T2>{public T1 name{get;}public T2 code{get;}
