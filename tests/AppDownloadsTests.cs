@@ -149,13 +149,16 @@ namespace Tests
             DateTime now = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             var limiter = new RateLimiter(() => now);
             Assert.False(limiter.Blocked);
-            // A timed block lasts at least 60 seconds and does not move while it runs.
+            // A timed block lasts at least 60 seconds; a longer one while it runs moves its end
+            // later, a shorter one does not.
             limiter.ApplyState(StringTable.GetEntry258(), 30);
             Assert.True(limiter.Blocked);
             Assert.Equal(60, limiter.RemainingSeconds);
             limiter.ApplyState(StringTable.GetEntry258(), 600);
-            Assert.Equal(60, limiter.RemainingSeconds);
-            now = now.AddSeconds(59.8);
+            Assert.Equal(600, limiter.RemainingSeconds);
+            limiter.ApplyState(StringTable.GetEntry258(), 60);
+            Assert.Equal(600, limiter.RemainingSeconds);
+            now = now.AddSeconds(599.8);
             Assert.Equal(1, limiter.RemainingSeconds);
             now = now.AddSeconds(1);
             Assert.False(limiter.Blocked);
@@ -168,6 +171,27 @@ namespace Tests
             limiter.ApplyState(StringTable.GetEntry258(), 60);
             Assert.Equal(StringTable.GetEntry260(), limiter.State);
             Assert.NotEqual(StringTable.GetEntry259(), limiter.State);
+        }
+
+        [Fact]
+        public void ChooserSitsInTheSessionWindowAndListsEntriesTopDown()
+        {
+            Type type = typeof(CompanionForm).Assembly.GetType("App.Downloads.DownloadManager+DownloadSession");
+            var manager = new DownloadManager(null, null, null, NewFolder(), false);
+            var session = (IDisposable)Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.Instance, null, new object[] { manager, "id", "https://share.invalid/s/1", NewFolder(), "", false, false, false }, null);
+            var chooser = (System.Windows.Forms.Panel)type.GetField("chooser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session);
+            Assert.Same(type.GetField("form", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session), chooser.Parent);
+            var entries = new List<object>();
+            foreach (string name in new[] { "first.txt", "second.txt", "third" })
+                entries.Add(new Dictionary<string, object> { { StringTable.GetString636(), name }, { StringTable.GetEntry165(), name == "third" } });
+            type.GetMethod("PopulateChooser", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(session, new object[] { entries });
+            var buttons = new List<System.Windows.Forms.Control>();
+            foreach (System.Windows.Forms.Control button in chooser.Controls) buttons.Add(button);
+            buttons.Sort((a, b) => a.Top.CompareTo(b.Top));
+            Assert.Equal(new[] { StringTable.GetString637() + "first.txt", StringTable.GetString637() + "second.txt", StringTable.GetString638() + "third" }, buttons.ConvertAll(b => b.Text).ToArray());
+            Assert.True(buttons[0].Top < buttons[1].Top && buttons[1].Top < buttons[2].Top);
+            session.Dispose();
+            manager.Dispose();
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace Records
                 }
                 using (cacheLock)
                 {
-                    RunProcess(Path.Combine(runtimeRoot, StringTable.GetString041(), VerifyCpuFeatures(Path.Combine(runtimeRoot, StringTable.GetString041(), StringTable.GetString042())) ? StringTable.GetString043() : StringTable.GetString042()),
+                    RunProcess(Path.Combine(runtimeRoot, StringTable.GetString041(), VerifyCpuFeatures(Path.Combine(runtimeRoot, StringTable.GetString041(), StringTable.GetString042())) ? StringTable.GetString042() : StringTable.GetString043()),
                         string.Concat(new object[] { StringTable.GetString044(), QuoteArgument(Path.Combine(runtimeRoot, StringTable.GetString045(), StringTable.GetString046())), StringTable.GetString047(), QuoteArgument(audioPath), StringTable.GetString048(), threads, StringTable.GetString049(), QuoteArgument(outputStem) }), true, false);
                 }
                 ThrowIfCancelled();

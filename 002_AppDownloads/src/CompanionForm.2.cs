@@ -222,7 +222,7 @@ internal sealed partial class CompanionForm : Form
 		}
 	}
 
-private async void NavigateToViewAsync(string next)
+private async Task NavigateToViewAsync(string next)
 	{
 		try
 		{

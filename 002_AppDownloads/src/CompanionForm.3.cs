@@ -345,12 +345,14 @@ namespace App.Downloads {
                     await Task.Delay(16);
                 }
                 this.EndDrag();
+                // The drag lasts from the press to the release, hold frames included.
+                long duration = (long)(DateTime.UtcNow - this.pressBegan).TotalMilliseconds;
                 // The 350 ms wait comes before the dock edge and preview are recorded.
                 await Task.Delay(350);
                 this.WriteDataFile(StringTable.GetString588(), this.json.Serialize(new {
                     edge = this.dockEdge,
                     preview = this.dockPreview,
-                    durationMs = num,
+                    durationMs = duration,
                     cursorX = end.X,
                     cursorY = end.Y
                 }));

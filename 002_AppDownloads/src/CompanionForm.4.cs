@@ -29,7 +29,7 @@ namespace App.Downloads {
                 MoveDragWindow((int)ReadNumberSetting(pointer, StringTable.GetEntry95()), (int)ReadNumberSetting(pointer, StringTable.GetEntry96()), offset, target);
                 UpdateAnchor(true);
             }
-            if (request.ContainsKey(StringTable.GetEntry141())) {NavigateToViewAsync(request[StringTable.GetEntry141()] as string);}
+            if (request.ContainsKey(StringTable.GetEntry141())) {await NavigateToViewAsync(request[StringTable.GetEntry141()] as string);}
             if (request.ContainsKey(StringTable.GetString593())) {
                 diagnosticClickPoint = GetCursorPosition();
                 try {

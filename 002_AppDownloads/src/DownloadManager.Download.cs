@@ -65,7 +65,7 @@ namespace App.Downloads
 			{
 				this.host = host; this.id = id; this.url = url; this.directory = directory; this.code = code; this.loginOnly = loginOnly; this.logout = logout; this.remember = remember;
 				form = new DownloadForm { Text = StringTable.GetString641(), Size = new Size(1000, 720), MinimumSize = new Size(720, 500), StartPosition = FormStartPosition.CenterScreen };
-				form.Controls.Add(web); form.Controls.Add(label); label.Text = StringTable.GetString642(); form.FormClosing += OnFormClosing; timer.Tick += delegate { ProcessTick(); };
+				form.Controls.Add(web); form.Controls.Add(label); form.Controls.Add(chooser); label.Text = StringTable.GetString642(); form.FormClosing += OnFormClosing; timer.Tick += delegate { ProcessTick(); };
 			}
 
 			public Task Completion
@@ -98,7 +98,7 @@ namespace App.Downloads
 				chooser.SuspendLayout();
 				try {
 					while (chooser.Controls.Count > 0) chooser.Controls[0].Dispose();
-					for (int i = entries.Count - 1; i >= 0; i--)
+					for (int i = 0; i < entries.Count; i++)
 					{
 						Dictionary<string, object> entry = (Dictionary<string, object>)entries[i];
 						string filename = GetStringOrDefault(entry, StringTable.GetString636(), StringTable.GetEntry74());

@@ -58,6 +58,8 @@ namespace App.Downloads {
                         } else if (loginOnly) {
                             if ((bool)page[StringTable.GetString994()]) await ReportStatusAsync(StringTable.GetString995(), StringTable.GetString996());
                         } else if (needsAccount && await PromptChoiceAsync()) {
+                            // A timer cleared by a lost sign-in starts again here, as below.
+                            if (resolutionStarted == DateTime.MinValue) resolutionStarted = DateTime.UtcNow;
                             if (awaitingListing != StringTable.GetEntry74() && (DateTime.UtcNow - resolutionStarted).TotalSeconds > 30) await ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString997());
                         } else {
                             // MinValue marks a timer that has not started yet. Without this, the

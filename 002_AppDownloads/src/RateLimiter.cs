@@ -17,7 +17,7 @@ namespace App.Downloads {
         internal long RemainingSeconds{get{return until==DateTime.MaxValue?900:Math.Max(0,(long)Math.Ceiling((until-clock()).TotalSeconds));}}
         internal void ApplyState(string status,long seconds){
             if(status==StringTable.GetEntry259()||status==StringTable.GetEntry260()){until=DateTime.MaxValue;state=status;}
-            else if(status==StringTable.GetEntry258()&&!Blocked){var now=clock();var candidate=now.AddSeconds(Math.Max(60,Math.Min(seconds,(long)(DateTime.MaxValue-now).TotalSeconds)));if(candidate>until)until=candidate;state=status;}
+            else if(status==StringTable.GetEntry258()){var now=clock();var candidate=now.AddSeconds(Math.Max(60,Math.Min(seconds,(long)(DateTime.MaxValue-now).TotalSeconds)));if(candidate>until){until=candidate;state=status;}}
         }
     }
 }
