@@ -67,7 +67,7 @@ sealed partial class CompanionForm:Form {
     /// A second failure during recovery is folded into the running one: it only upgrades a reload
     /// to a full rebuild via rebuildRenderer.
     /// </summary>
-    async void OnWebViewCreatedAsync(CoreWebView2 core,bool recreate)
+    async void RecoverRenderer(CoreWebView2 core,bool recreate)
     {
         if(allowClose || IsDisposed)return;
         if(recoveringRenderer){
@@ -159,7 +159,7 @@ sealed partial class CompanionForm:Form {
                                 lastState=StringTable.GetEntry74();
                                 ticker.Start();
                                 PushBoundsToPage();
-                                StartRevealAsync();
+                                SendVisibilityAsync();
                                 break;
                             }
                         }

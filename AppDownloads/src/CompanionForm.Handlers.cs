@@ -34,7 +34,7 @@ namespace App.Downloads {
         /// <summary>
         /// Once shown, the visibility preference applies and the page learns whether it is hidden.
         /// </summary>
-        private void OnActivatedRefresh(object sender, EventArgs e) { ApplyCompanionVisibility(); StartRevealAsync(); }
+        private void OnFormShown(object sender, EventArgs e) { ApplyCompanionVisibility(); SendVisibilityAsync(); }
 
         /// <summary>
         /// Receiving belongs to the main program: the switch only asks it to turn receiving over, and
@@ -62,19 +62,19 @@ namespace App.Downloads {
         /// <summary>
         /// A refresh runs the renderer recovery, which reloads the page, or rebuilds a missing core.
         /// </summary>
-        private void OnRefreshRequestedAsync(object sender, EventArgs e) {
+        private void OnRefreshRequested(object sender, EventArgs e) {
             CoreWebView2 core = browser.CoreWebView2;
-            OnWebViewCreatedAsync(core, core == null);
+            RecoverRenderer(core, core == null);
         }
 
-        private void OnLeftClickHandled(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowView(StringTable.GetEntry66()); }
+        private void OnTrayClick(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowView(StringTable.GetEntry66()); }
 
-        private void OnMouseClickUnfocus(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowView(StringTable.GetEntry93()); }
+        private void OnTrayDoubleClick(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowView(StringTable.GetEntry93()); }
 
         /// <summary>
         /// The double-click time has run out: the first click stays a single click.
         /// </summary>
-        private void OnDeactivateClear(object sender, EventArgs e) { CancelPendingClick(); }
+        private void OnSingleClickTimeout(object sender, EventArgs e) { CancelPendingClick(); }
 
         /// <summary>
         /// The catcher received the second click away from the orb, so it counts as a double click.
@@ -159,7 +159,7 @@ namespace App.Downloads {
             public ToolStripMenuItem clipboardSwitch;
             public ToolStripMenuItem soundSwitch;
 
-            public void OnShowMenuRequested(object sender, EventArgs e) { KeepMenuOnScreen(menu, menu.Bounds.Location); }
+            public void OnMenuOpened(object sender, EventArgs e) { KeepMenuOnScreen(menu, menu.Bounds.Location); }
 
             public void OnMenuOpeningUpdateChecks(object sender, System.ComponentModel.CancelEventArgs e) {
                 clipboardSwitch.Checked = owner.receiving;

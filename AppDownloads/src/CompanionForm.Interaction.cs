@@ -33,7 +33,7 @@ namespace App.Downloads
             CancelPendingClick();
             foreach (Form palette in OwnedForms)
                 if (palette is LayeredOverlay) palette.Hide();
-            Hide(); StartRevealAsync();
+            Hide(); SendVisibilityAsync();
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace App.Downloads
             if ((target == StringTable.GetEntry66() || target == StringTable.GetEntry108()) && hideCompanions) target = StringTable.GetEntry93();
             // Both hidden flags are cleared before Show so ApplyCompanionVisibility and
             // RepositionUpdateNotice see the window as visible.
-            hiddenByPreference = false; hiddenToTray = false; WindowState = FormWindowState.Normal; Show(); StartRevealAsync();
+            hiddenByPreference = false; hiddenToTray = false; WindowState = FormWindowState.Normal; Show(); SendVisibilityAsync();
             NavigateToViewAsync(target);
         }
 
@@ -164,7 +164,7 @@ namespace App.Downloads
                 CoreWebView2 core = browser.CoreWebView2;
                 // A null CoreWebView2 is passed as a flag, so recovery can tell a missing core
                 // from a failed renderer.
-                OnWebViewCreatedAsync(core, core == null);
+                RecoverRenderer(core, core == null);
             }
         }
 
@@ -280,7 +280,7 @@ namespace App.Downloads
                 }
                 else if (type == StringTable.GetEntry122())
                 {
-                    StartBootstrapAsync();
+                    ShowPendingArrival();
                 }
                 else if (type == StringTable.GetEntry138())
                 {

@@ -15,12 +15,12 @@ namespace App.Downloads {
         [StructLayout(LayoutKind.Sequential)] private struct NativeRect { public int Left, Top, Right, Bottom; }
         [StructLayout(LayoutKind.Sequential)] private struct NativeMonitorInfo { public int Size; public NativeRect Monitor; public NativeRect Work; public uint Flags; }
 
-        private async Task StartupAsync() {
+        private async Task RunScenarioAsync() {
             string requestPath = Path.Combine(data, StringTable.GetString589());
             if (!File.Exists(requestPath)) { return; }
             var request = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(requestPath));
             File.Delete(requestPath);
-            if (request.ContainsKey(StringTable.GetString590())) { await HandleMessageAsync(request[StringTable.GetString590()] as Dictionary<string, object>); }
+            if (request.ContainsKey(StringTable.GetString590())) { await SimulateDockDragAsync(request[StringTable.GetString590()] as Dictionary<string, object>); }
             if (request.ContainsKey(StringTable.GetString591())) { automationUntil = DateTime.UtcNow.AddMilliseconds(Math.Max(0, Math.Min(30000, Convert.ToInt32(request[StringTable.GetString591()]))));}
             if (request.ContainsKey(StringTable.GetString592())) {
                 Dictionary<string, object> pointer = request[StringTable.GetString592()] as Dictionary<string, object>;

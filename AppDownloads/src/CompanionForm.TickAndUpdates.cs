@@ -19,7 +19,7 @@ namespace App.Downloads {
         /// The pending arrival is taken and cleared before any await, so it is shown at most once
         /// even if this runs again.
         /// </summary>
-        private async void StartBootstrapAsync() {
+        private async void ShowPendingArrival() {
             try {
                 if (this.pendingArrival == null) {
                     return;
@@ -135,7 +135,7 @@ namespace App.Downloads {
                         this.NavigateToViewAsync(text);
                     }
                     if (this.preview) {
-                        await this.StartupAsync();
+                        await this.RunScenarioAsync();
                     }
                     // A docked, collapsed companion in the main view stops here on all but every
                     // 20th tick. That skips the state-file write, the idle check and the gaze
@@ -163,7 +163,7 @@ namespace App.Downloads {
                     this.collectedForIdle = false;
                 }
                 else {
-                    this.RefreshDocumentAsync();
+                    this.RequestIdleCollectionAsync();
                 }
                 // This compares against lastCursor before it is updated here. The interaction
                 // check above relies on the same old value.
@@ -311,7 +311,7 @@ namespace App.Downloads {
                 this.StartCheckForUpdatesAsync();
             }
         }
-        private async Task HandleMessageAsync(Dictionary<string, object> spec) {
+        private async Task SimulateDockDragAsync(Dictionary<string, object> spec) {
             if (!this.preview || this.view != StringTable.GetEntry66() || this.transferring) {
                 return;
             }

@@ -20,7 +20,7 @@ internal sealed partial class CompanionForm : Form
 	/// </summary>
 	private async Task PositionOverlayAsync(Rectangle rect, string script, Point? desiredOrigin = null)
 	{
-		// The token is read before waiting on the gate, so a newer ShowView that bumps
+		// The token is read before waiting on the gate, so a newer NavigateToViewAsync that bumps
 		// transferToken while this call is queued makes it return without moving anything.
 		int token = transferToken;
 		await viewportGate.WaitAsync();
@@ -187,7 +187,7 @@ internal sealed partial class CompanionForm : Form
 	/// cleared elsewhere before another run. Any failure other than disposal marks the method
 	/// unsupported for good.
 	/// </summary>
-	private async void RefreshDocumentAsync()
+	private async void RequestIdleCollectionAsync()
 	{
 		if (collectingIdle || collectedForIdle || !idleCollectionSupported || browser.CoreWebView2 == null) return;
 		collectingIdle = true;
@@ -207,7 +207,7 @@ internal sealed partial class CompanionForm : Form
 		finally { collectingIdle = false; }
 	}
 
-	private async void StartRevealAsync()
+	private async void SendVisibilityAsync()
 	{
 		if (browser.CoreWebView2 == null) return;
 		try
@@ -231,7 +231,7 @@ private async Task NavigateToViewAsync(string next)
 			if(!preview && next == StringTable.GetEntry94() && AreAllWindowsHidden()) { ShowLinkToast(); return; }
 			if(next == StringTable.GetEntry94() && (view == StringTable.GetEntry93() || view == StringTable.GetEntry108())) return;
 			if(hideCompanions && (next == StringTable.GetEntry66() || next == StringTable.GetEntry108())) { hiddenByPreference = true; HideToTray(); return; }
-			if(next == StringTable.GetEntry93() && hiddenToTray) { hiddenByPreference = false; hiddenToTray = false; WindowState = FormWindowState.Normal; Show(); StartRevealAsync(); }
+			if(next == StringTable.GetEntry93() && hiddenToTray) { hiddenByPreference = false; hiddenToTray = false; WindowState = FormWindowState.Normal; Show(); SendVisibilityAsync(); }
 			if(hiddenToTray) return;
 // Any view outside these four is ignored.
 if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), StringTable.GetEntry93(), StringTable.GetEntry94() }.Contains(next)) return;
@@ -241,7 +241,7 @@ if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), St
 				deferredView=next;
 				// While not ready, the request is kept in deferredView; the web view is recreated
 				// only if it was ready before and isn't already recovering.
-				if(everReady && !recoveringRenderer) OnWebViewCreatedAsync(null, true);
+				if(everReady && !recoveringRenderer) RecoverRenderer(null, true);
 				return;
 			}
 			SetMemoryLevel(false); lastInteraction=DateTime.UtcNow;

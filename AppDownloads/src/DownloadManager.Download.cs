@@ -259,7 +259,7 @@ namespace App.Downloads
 				if (operation == null) return false;
 				if (action == StringTable.GetString655())
 				{
-					// paused is set before Pause() so that UpdateDownloadState reads the resulting
+					// paused is set before Pause() so that ReportDownloadState reads the resulting
 					// Interrupted state as a pause, not a failure.
 					paused = true;
 					operation.Pause();

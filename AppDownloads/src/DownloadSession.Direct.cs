@@ -19,7 +19,7 @@ sealed partial class DownloadSession:IDisposable{
  /// when the caller should keep waiting or fall back. Each session attempts the direct path at most
  /// once, via directAttempted.
  /// </summary>
- async Task<bool> CheckListingAsync(){if(directAttempted||loginOnly)return false;
+ async Task<bool> TryDirectPathAsync(){if(directAttempted||loginOnly)return false;
   if(NetdiskClient.ExtractShareCode(url)==null||(!string.IsNullOrEmpty(fixture)&&!File.Exists(Path.Combine(fixture,StringTable.GetString1006()))))
   {directAttempted=true;return false;}
   bool complete=false;var cookieNames=new List<string>();

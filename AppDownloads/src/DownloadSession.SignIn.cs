@@ -78,7 +78,7 @@ namespace App.Downloads {
                             if ((DateTime.UtcNow - resolutionStarted).TotalMilliseconds > budget) await ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString999());
                             else {
                                 state = StringTable.GetEntry64(); label.Text = StringTable.GetString1000();
-                                if (await CheckListingAsync()) return;
+                                if (await TryDirectPathAsync()) return;
                                 // A row action clicks through a script given the chosen file and
                                 // listing. Any result other than the success value is reported as
                                 // an error, and clicked stays false.
