@@ -139,10 +139,10 @@ namespace Records
                         // file this run did not create.
                         writeOwned = true;
                         // UTF8Encoding(false) writes no byte order mark.
-                        byte[] outputBom = new UTF8Encoding(false).GetBytes(finalText);
+                        byte[] outputBytes = new UTF8Encoding(false).GetBytes(finalText);
                         // Flush(true) pushes the data to disk before the file is renamed into
                         // place.
-                        temporaryOutput.Write(outputBom, 0, outputBom.Length); temporaryOutput.Flush(true);
+                        temporaryOutput.Write(outputBytes, 0, outputBytes.Length); temporaryOutput.Flush(true);
                     }
                     // Candidate 0 uses the base name as is. Later candidates append a numbered
                     // suffix. If all 10000 are taken, outputPath stays null and the run fails
