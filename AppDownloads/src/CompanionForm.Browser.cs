@@ -28,7 +28,7 @@ sealed partial class CompanionForm:Form {
             // The await can outlast a recovery or a close; a changed generation or replaced
             // browser means this start is stale and must not touch the window.
             if(IsDisposed || relay.generation!=browserGeneration || !ReferenceEquals(host,browser))return;
-            var bounds=ComputeDirtyRect(448,616,68,68,64);
+            var bounds=ComputeDirtyRect(OrbLeft,OrbTop,OrbSize,OrbSize,64);
             var origin=GetSurfaceOffset();
             await host.EnsureAsync(environment,Handle,bounds.Size);
             if(IsDisposed || relay.generation!=browserGeneration)return;
@@ -36,7 +36,7 @@ sealed partial class CompanionForm:Form {
             SetWindowPos(Handle,new IntPtr(-1),origin.X+bounds.X,origin.Y+bounds.Y,bounds.Width,bounds.Height,16);
             ApplyWindowRegion();
             context.coreWebView=host.CoreWebView2;
-            nativeBrowser=new DownloadManager(this,environment,context.coreWebView,data,preview);
+            downloadManager=new DownloadManager(this,environment,context.coreWebView,data,preview);
             context.coreWebView.Settings.AreDefaultContextMenusEnabled=true;
             context.coreWebView.Settings.AreDevToolsEnabled=false;
             context.coreWebView.Settings.IsStatusBarEnabled=false;
@@ -48,13 +48,13 @@ sealed partial class CompanionForm:Form {
             context.coreWebView.NavigationCompleted+=context.OnNavigationCompleted;
             context.coreWebView.ProcessFailed+=context.OnProcessFailed;
             ThrowIfFlagged(StringTable.GetString535());
-            await context.coreWebView.AddScriptToExecuteOnDocumentCreatedAsync(StringTable.GetString536()+json.Serialize(new Rectangle2<int,int,int,int>(bounds.X,bounds.Y,bounds.Width,bounds.Height))+StringTable.GetString537());
+            await context.coreWebView.AddScriptToExecuteOnDocumentCreatedAsync(StringTable.GetString536()+json.Serialize(new ViewportRect<int,int,int,int>(bounds.X,bounds.Y,bounds.Width,bounds.Height))+StringTable.GetString537());
             if(!IsDisposed && relay.generation==browserGeneration)context.coreWebView.Navigate(StringTable.GetString538()+File.GetLastWriteTimeUtc(Path.Combine(program,StringTable.GetEntry66(),StringTable.GetString539())).Ticks);
         }catch(Exception ex){
             // Only the current generation may report failure and retry, so a superseded start
             // cannot dispose the live DownloadManager or start a second initialization.
             if(relay.generation==browserGeneration && ReferenceEquals(host,browser)){
-                if(nativeBrowser!=null){try{nativeBrowser.Dispose();}catch(COMException){}catch(InvalidOperationException){}nativeBrowser=null;}
+                if(downloadManager!=null){try{downloadManager.Dispose();}catch(COMException){}catch(InvalidOperationException){}downloadManager=null;}
                 WriteDataFile(StringTable.GetString540(),ex.Message);
                 // While RecoverRenderer runs it owns retries through its own loop, so scheduling
                 // InitializeBrowser here would race it.
@@ -117,7 +117,7 @@ sealed partial class CompanionForm:Form {
                     if(rebuildRenderer){
                         rebuildRenderer=false;
                         rendererRebuilt=true;
-                        if(nativeBrowser!=null){try{nativeBrowser.Dispose();}catch(COMException){}catch(InvalidOperationException){}nativeBrowser=null;}
+                        if(downloadManager!=null){try{downloadManager.Dispose();}catch(COMException){}catch(InvalidOperationException){}downloadManager=null;}
                         browser.Dispose();
                         browser=new WebViewHost();
                         memoryLow=false;
@@ -178,7 +178,7 @@ sealed partial class CompanionForm:Form {
         } finally {
             // A DownloadManager left by a failed recovery is dropped so the next start creates a
             // fresh one.
-            if(!ready && nativeBrowser!=null){try{nativeBrowser.Dispose();}catch(COMException){}catch(InvalidOperationException){}nativeBrowser=null;}
+            if(!ready && downloadManager!=null){try{downloadManager.Dispose();}catch(COMException){}catch(InvalidOperationException){}downloadManager=null;}
             if(gateAcquired)viewportGate.Release();
             rendererDocumentReady=null;
             recoveringRenderer=false;
@@ -207,10 +207,10 @@ sealed partial class CompanionForm:Form {
         transferring=true;
         preparingViewport=false;
         var bounds=ComputeSurfaceBounds(wanted);
-        // The compact view is centred in the OS-sized square at AX,AY, e.g. width 48 with OS 64
-        // gives AX+8; other views use a fixed 272,370 and corner radius 32.
-        var left=wanted==StringTable.GetEntry66()?AX+(OS-bounds.Width)/2:272;
-        var top=wanted==StringTable.GetEntry66()?AY+(OS-bounds.Height)/2:370;
+        // The compact view is centred in the orb's square at OrbLeft,OrbTop, e.g. width 48 gives
+        // OrbLeft+10; other views use a fixed 272,370 and corner radius 32.
+        var left=wanted==StringTable.GetEntry66()?OrbLeft+(OrbSize-bounds.Width)/2:272;
+        var top=wanted==StringTable.GetEntry66()?OrbTop+(OrbSize-bounds.Height)/2:370;
         var radius=wanted==StringTable.GetEntry66()?Math.Min(bounds.Width,bounds.Height)/2:32;
         var origin=new Point(bounds.X-left,bounds.Y-top);
         // In preview with the marker file present, the window is moved far off-screen, to -12000
@@ -222,8 +222,8 @@ sealed partial class CompanionForm:Form {
         screenTop=top;
         screenWidth=bounds.Width;
         screenHeight=bounds.Height;
-        sourceRight=radius;
-        sourceBottom=0;
+        screenRadius=radius;
+        screenTilt=0;
         view=wanted;
         hitActive=true;
         try {

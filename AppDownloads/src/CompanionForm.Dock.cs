@@ -13,7 +13,7 @@ using App.Resources;
 namespace App.Downloads
 {
     internal sealed partial class CompanionForm : System.Windows.Forms.Form {
-        private const int AX = 448, AY = 616, CW = 1024, CH = 1360, OS = 68;
+        private const int OrbLeft = 448, OrbTop = 616, PageWidth = 1024, PageHeight = 1360, OrbSize = 68;
         private const int PanelFaceCenter = 40;
         private const int PanelBallOffset = 6;
         private const string NormalWindowTitle = "Grabug 卡布 · 表情球";
@@ -37,7 +37,7 @@ namespace App.Downloads
         private int viewportRecoveries;
         private int holdFailures;
         private long lastViewportMs;
-        private DownloadManager nativeBrowser;
+        private DownloadManager downloadManager;
         private NotifyIcon tray;
         private Icon trayArtwork;
         private Font menuFont;
@@ -134,8 +134,8 @@ namespace App.Downloads
         private double screenTop;
         private double screenWidth;
         private double screenHeight;
-        private double sourceRight;
-        private double sourceBottom;
+        private double screenRadius;
+        private double screenTilt;
         private double eyeX;
         private double eyeY;
         private Point? diagnosticDragCursor;
@@ -409,7 +409,7 @@ namespace App.Downloads
                 return;
             ShowDockNotice();
             bool docked = dockEdge != 0;
-            Rectangle bounds = docked ? GetDockBounds() : new Rectangle(anchor, new Size(OS, OS));
+            Rectangle bounds = docked ? GetDockBounds() : new Rectangle(anchor, new Size(OrbSize, OrbSize));
             // When undocked with no stored centre, there is no surface to lay out; only topmost is
             // ensured.
             if (!docked && !dockCenter.HasValue)
@@ -450,7 +450,7 @@ namespace App.Downloads
             if (visual != dockVisual)
             {
                 dockVisual = visual;
-                browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetEntry68() + json.Serialize(new Record10<int, int, int, int, int, bool, bool, bool, bool, bool>(dockEdge, bounds.Width, bounds.Height, center.X, center.Y, dockPreview, DockExpanded, dockShowProgress, docked && DockMeter, docked && DockNotice)) + StringTable.GetEntry69());
+                browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetEntry68() + json.Serialize(new DockVisual<int, int, int, int, int, bool, bool, bool, bool, bool>(dockEdge, bounds.Width, bounds.Height, center.X, center.Y, dockPreview, DockExpanded, dockShowProgress, docked && DockMeter, docked && DockNotice)) + StringTable.GetEntry69());
             }
             if (reposition && docked)
             {
@@ -770,10 +770,10 @@ namespace App.Downloads
                 stateWatcher.Dispose();
                 stateWatcher = null;
             }
-            if (disposing && nativeBrowser != null)
+            if (disposing && downloadManager != null)
             {
-                nativeBrowser.Dispose();
-                nativeBrowser = null;
+                downloadManager.Dispose();
+                downloadManager = null;
             }
             if (disposing && tray != null)
             {

@@ -25,7 +25,7 @@ namespace App.Downloads {
             using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) return reader.ReadToEnd();
         }
 
-        private void InitializeBrowser() { Task started = InitializeAsync(); }
+        private void InitializeBrowser() { _ = InitializeAsync(); }
 
         private async void OnLoadAsync(object sender, EventArgs e) { await InitializeAsync(); }
 

@@ -45,12 +45,12 @@ namespace App.Downloads
             try
             {
                 string path = Path.Combine(data, StringTable.GetEntry101());
-                Dictionary<string, object> value = File.Exists(path) ? JsonCodec.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) : null;
+                Dictionary<string, object> settings = File.Exists(path) ? JsonCodec.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) : null;
                 // The second file only marks that the program has run before. Until it exists,
                 // both flags default to true when the settings file lacks them.
                 bool firstRun = !File.Exists(Path.Combine(data, StringTable.GetEntry102()));
-                showOrb = ReadBoolSetting(value, StringTable.GetEntry103(), firstRun);
-                showDock = ReadBoolSetting(value, StringTable.GetEntry104(), firstRun);
+                showOrb = ReadBoolSetting(settings, StringTable.GetEntry103(), firstRun);
+                showDock = ReadBoolSetting(settings, StringTable.GetEntry104(), firstRun);
             }
             catch {}
         }
@@ -96,15 +96,15 @@ namespace App.Downloads
             // below default to off.
             soundEnabled = preferences == null || !preferences.TryGetValue(StringTable.GetEntry109(), out n) || !(n is bool) || (bool)n;
             autoDownload = preferences != null && preferences.TryGetValue(StringTable.GetEntry110(), out n) && n is bool && (bool)n;
-            bool value = preferences != null && preferences.TryGetValue(StringTable.GetEntry111(), out n) && n is bool && (bool)n;
+            bool docking = preferences != null && preferences.TryGetValue(StringTable.GetEntry111(), out n) && n is bool && (bool)n;
             // Dock state is only reloaded or reset when the option actually changes, so a repeated
             // identical settings push keeps the current edge.
-            if (value != dockEnabled)
+            if (docking != dockEnabled)
             {
-                dockEnabled = value;
+                dockEnabled = docking;
                 // When docking is turned off, the edge is reset to zero (undocked) and saved, so a
                 // restart does not reopen docked.
-                if (value) LoadDockState(); else { dockEdge = 0; dockPreview = false; dockCandidate = 0; SaveDockState(); }
+                if (docking) LoadDockState(); else { dockEdge = 0; dockPreview = false; dockCandidate = 0; SaveDockState(); }
                 dockVisual = null;
             }
             dockTopmost = preferences != null && preferences.TryGetValue(StringTable.GetEntry112(), out n) && n is bool && (bool)n;
@@ -153,12 +153,12 @@ namespace App.Downloads
         /// </summary>
         static double ReadNumberSetting(Dictionary<string, object> value, string key) { return Convert.ToDouble(value[key], CultureInfo.InvariantCulture); }
 
-        void ReportFailure(Exception value)
+        void ReportFailure(Exception failure)
         {
             // Once the form is disposed or closing on purpose, failures are neither recorded nor
             // recovered.
             if (IsDisposed || allowClose) return;
-            WriteDataFile(StringTable.GetEntry118(), JsonCodec.Serialize(new HResultPair<string, int>(value.GetType().Name, value.HResult)));
+            WriteDataFile(StringTable.GetEntry118(), JsonCodec.Serialize(new HResultPair<string, int>(failure.GetType().Name, failure.HResult)));
             if (!recoveringRenderer)
             {
                 CoreWebView2 core = browser.CoreWebView2;
@@ -200,12 +200,12 @@ namespace App.Downloads
                     // The smallest accepted frame is 40 px while undocked and not being pulled,
                     // and 20 px otherwise.
                     int minimumFrame = dockEdge == 0 && !dockPull.Enabled ? 40 : 20;
-                    // Frames outside the 1024 x 1360 layout, with a radius over half the shorter
+                    // Frames outside the PageWidth x PageHeight layout, with a radius over half the shorter
                     // side, or tilted more than 20 degrees are dropped, and the previous geometry
                     // is kept.
                     if (left < 0 || top < 0 ||
                         width < minimumFrame || height < minimumFrame ||
-                        left + width > 1024 || top + height > 1360 ||
+                        left + width > PageWidth || top + height > PageHeight ||
                         radius < 0 || radius > Math.Min(width, height) / 2
                         || Math.Abs(tilt) > 20)
                         return;
@@ -213,7 +213,7 @@ namespace App.Downloads
                     // The region is rebuilt only when hit testing switches on or off, or when an
                     // active frame outside the first view moves by more than 0.1 px in total.
                     bool regionChanged = hitActive != active || (view != StringTable.GetEntry66() && active != false && Math.Abs(screenLeft - left) + Math.Abs(screenTop - top) + Math.Abs(screenWidth - width) + Math.Abs(screenHeight - height) > 0.1);
-                    screenLeft = left; screenTop = top; screenWidth = width; screenHeight = height; sourceRight = radius; sourceBottom = tilt;
+                    screenLeft = left; screenTop = top; screenWidth = width; screenHeight = height; screenRadius = radius; screenTilt = tilt;
                     hitActive = active;
                     // The first active frame after a transfer ends it. The dock surface is redrawn
                     // and any view requested during the transfer is opened later via BeginInvoke.
@@ -569,9 +569,9 @@ namespace App.Downloads
                     Math.Max(0, dockEdge == 3 ? point.Y - screenTop - screenHeight * 0.26 : screenTop + screenHeight * 0.74 - point.Y) / (screenHeight * 0.74);
                 return along * along + across * across - 1;
             }
-            double outsideX = Math.Abs(point.X - screenLeft - screenWidth / 2.0) - (screenWidth / 2.0 - sourceRight);
-            double outsideY = Math.Abs(point.Y - screenTop - screenHeight / 2.0) - (screenHeight / 2.0 - sourceRight);
-            return Math.Sqrt(Math.Pow(Math.Max(outsideX, 0), 2) + Math.Pow(Math.Max(outsideY, 0), 2)) + Math.Min(Math.Max(outsideX, outsideY), 0) - sourceRight;
+            double outsideX = Math.Abs(point.X - screenLeft - screenWidth / 2.0) - (screenWidth / 2.0 - screenRadius);
+            double outsideY = Math.Abs(point.Y - screenTop - screenHeight / 2.0) - (screenHeight / 2.0 - screenRadius);
+            return Math.Sqrt(Math.Pow(Math.Max(outsideX, 0), 2) + Math.Pow(Math.Max(outsideY, 0), 2)) + Math.Min(Math.Max(outsideX, outsideY), 0) - screenRadius;
         }
 
         protected override void WndProc(ref Message m)
@@ -619,9 +619,9 @@ namespace App.Downloads
                 if (allowCentered)
                 {
                     Rectangle area = GetWorkAreaAt(next);
-                    // The anchor is offset by 6 px and clamped so a window of size OS stays inside
+                    // The anchor is offset by 6 px and clamped so a window of size OrbSize stays inside
                     // the work area.
-                    anchor = new Point(Math.Max(area.Left, Math.Min(area.Right - OS, next.X + 6)), Math.Max(area.Top, Math.Min(area.Bottom - OS, next.Y + 6)));
+                    anchor = new Point(Math.Max(area.Left, Math.Min(area.Right - OrbSize, next.X + 6)), Math.Max(area.Top, Math.Min(area.Bottom - OrbSize, next.Y + 6)));
                 }
                 WriteDataFile(StringTable.GetEntry79(), anchor.X + StringTable.GetEntry71() + anchor.Y);
             }
@@ -645,14 +645,14 @@ namespace App.Downloads
             {
                 // With hit testing off, the whole client area stays in the region so page content
                 // is not clipped while it lays out.
-                if (!hitActive) path.AddRectangle(new Rectangle(0, 0, CW, CH));
+                if (!hitActive) path.AddRectangle(new Rectangle(0, 0, PageWidth, PageHeight));
                 else path.AddRectangle(browser.Viewport);
                 using (System.Drawing.Drawing2D.Matrix move = new System.Drawing.Drawing2D.Matrix())
                 {
                     move.Translate(-browser.Viewport.X, -browser.Viewport.Y);
                     path.Transform(move);
                 }
-                Region value = new Region(path);
+                Region region = new Region(path);
                 if (hitActive && PendingClick)
                 {
                     Rectangle clickRegion = GetDoubleClickArea();
@@ -660,17 +660,17 @@ namespace App.Downloads
                     clickRegion.Offset(-layoutOrigin.X - browser.Viewport.X, -layoutOrigin.Y - browser.Viewport.Y);
                     // The double-click box is added to the region so a second click lands on this
                     // window even outside the shape.
-                    value.Union(clickRegion);
+                    region.Union(clickRegion);
                 }
                 Region old = Region;
-                Region = value;
+                Region = region;
                 // The old region is disposed only after the new one is set, because the form still
                 // uses it until then.
                 if (old != null) old.Dispose();
             }
             if (IsHandleCreated)
             {
-                long style = (long)GetWindowLongPtr(Handle, -20).ToInt64();
+                long style = GetWindowLongPtr(Handle, -20).ToInt64();
                 // GWL_EXSTYLE: WS_EX_TRANSPARENT is cleared only while the shape can take hits or
                 // a click is pending; otherwise the whole window passes mouse input through.
                 SetWindowLongPtr(Handle, -20, new IntPtr((hitActive || PendingClick) ? style & ~0x20 : style | 0x20));

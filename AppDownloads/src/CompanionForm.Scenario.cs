@@ -33,8 +33,8 @@ namespace App.Downloads {
             if (request.ContainsKey(StringTable.GetString593())) {
                 diagnosticClickPoint = GetCursorPosition();
                 try {
-                    int n = Math.Max(1, Math.Min(2, Convert.ToInt32(request[StringTable.GetString593()])));
-                    for (int j = 0; j < n; j++) {
+                    int clicks = Math.Max(1, Math.Min(2, Convert.ToInt32(request[StringTable.GetString593()])));
+                    for (int j = 0; j < clicks; j++) {
                         if (j > 0 && request.ContainsKey(StringTable.GetString594())) 
                         { 
                             OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
@@ -45,7 +45,7 @@ namespace App.Downloads {
                             pressBegan = DateTime.UtcNow;
                             EndDrag();
                         }
-                        if (j + 1 < n) {
+                        if (j + 1 < clicks) {
                             await Task.Delay(request.ContainsKey(StringTable.GetString595()) ? Math.Max(50, Math.Min(SystemInformation.DoubleClickTime - 30, Convert.ToInt32(request[StringTable.GetString595()]))) : 100);
                         }
                     }
@@ -79,10 +79,10 @@ namespace App.Downloads {
             }
             if (request.ContainsKey(StringTable.GetString613())) {
                 string prefix = request.ContainsKey(StringTable.GetString614()) ? Path.GetFileName(request[StringTable.GetString614()] as string) : StringTable.GetString615();
-                for (int z = 0; z < 10; z++) {
+                for (int frame = 0; frame < 10; frame++) {
                     await Task.Delay(90);
-                    using (var stream = File.Create(Path.Combine(data, prefix + StringTable.GetEntry196() + z + StringTable.GetString616()))) { await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream); }
-                    WriteDataFile(prefix + StringTable.GetEntry196() + z + StringTable.GetEntry198(), await browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString617()));
+                    using (var stream = File.Create(Path.Combine(data, prefix + StringTable.GetEntry196() + frame + StringTable.GetString616()))) { await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream); }
+                    WriteDataFile(prefix + StringTable.GetEntry196() + frame + StringTable.GetEntry198(), await browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString617()));
                 }
             }
             if (request.ContainsKey(StringTable.GetString618()))

@@ -77,13 +77,12 @@ namespace App.Downloads {
             }
             this.ticking = true;
             try {
-                string script;
                 this.ticks++;
                 if (!this.preview && !this.updateRequested && !this.updateBusy && this.HasUpdateLauncher && DateTime.UtcNow >= this.automaticUpdateAt) {
                     this.RunAutomaticUpdateAsync(true);
                 }
-                if (this.nativeBrowser != null) {
-                    this.nativeBrowser.Poll();
+                if (this.downloadManager != null) {
+                    this.downloadManager.Poll();
                 }
                 if (this.dragging) {
                     if ((CompanionForm.GetAsyncKeyState(1) & 0x8000) == 0) {
@@ -102,9 +101,9 @@ namespace App.Downloads {
                 // changes made by other processes are still picked up.
                 if (this.stateDirty || this.ticks % 6 == 0) {
                     this.stateDirty = false;
-                    script = System.IO.Path.Combine(this.data, StringTable.GetEntry77());
-                    if (System.IO.File.Exists(script)) {
-                        string wanted = CompanionForm.ReadAllTextShared(script);
+                    string statePath = System.IO.Path.Combine(this.data, StringTable.GetEntry77());
+                    if (System.IO.File.Exists(statePath)) {
+                        string wanted = CompanionForm.ReadAllTextShared(statePath);
                         // Unchanged content is skipped. lastState is assigned only after the
                         // script call succeeds, so a failed push is retried on the next read.
                         if (wanted != this.lastState) {
@@ -126,12 +125,12 @@ namespace App.Downloads {
                             this.lastState = wanted;
                         }
                     }
-                    string script2 = System.IO.Path.Combine(this.data, StringTable.GetString581());
-                    if (System.IO.File.Exists(script2)) {
-                        string text = CompanionForm.ReadAllTextShared(script2).Trim();
+                    string commandPath = System.IO.Path.Combine(this.data, StringTable.GetString581());
+                    if (System.IO.File.Exists(commandPath)) {
+                        string text = CompanionForm.ReadAllTextShared(commandPath).Trim();
                         // The command file is deleted before navigating, so each request is acted
                         // on only once, even if navigation fails.
-                        System.IO.File.Delete(script2);
+                        System.IO.File.Delete(commandPath);
                         this.NavigateToViewAsync(text);
                     }
                     if (this.preview) {
@@ -144,22 +143,22 @@ namespace App.Downloads {
                         return;
                     }
                     Point origin = this.GetClientOrigin();
-                    this.WriteDataFile(StringTable.GetString582(), this.json.Serialize(new { view = this.view, x = this.screenLeft, y = this.screenTop, width = this.screenWidth, height = this.screenHeight, ox = origin.X, oy = origin.Y, eyeX = this.eyeX, eyeY = this.eyeY, directory = StringTable.GetString583(), tray = (this.tray != null && this.tray.Visible), browser = (this.nativeBrowser != null), visible = this.Visible, hidden = this.hiddenToTray, companions = this.hideCompanions, toast = (this.linkToast != null && this.linkToast.Visible), candidate = ((this.linkToast != null) ? this.candidateId : StringTable.GetEntry74()), top = this.TopMost, transferring = this.transferring, viewportX = this.browser.Viewport.X, viewportY = this.browser.Viewport.Y, viewportWidth = this.browser.Viewport.Width, viewportHeight = this.browser.Viewport.Height, clientWidth = this.ClientSize.Width, clientHeight = this.ClientSize.Height, raster = this.browser.RasterizationScale, memory = this.memoryLow, gc = this.idleCollections, gcMs = this.lastIdleGcMs, vpMs = this.lastViewportMs, vpFallbacks = this.viewportFallbacks, vpRecoveries = this.viewportRecoveries, holdFailures = this.holdFailures, token = this.transferToken, ax = this.anchor.X, ay = this.anchor.Y }));
+                    this.WriteDataFile(StringTable.GetString582(), this.json.Serialize(new { view = this.view, x = this.screenLeft, y = this.screenTop, width = this.screenWidth, height = this.screenHeight, ox = origin.X, oy = origin.Y, eyeX = this.eyeX, eyeY = this.eyeY, directory = StringTable.GetString583(), tray = (this.tray != null && this.tray.Visible), browser = (this.downloadManager != null), visible = this.Visible, hidden = this.hiddenToTray, companions = this.hideCompanions, toast = (this.linkToast != null && this.linkToast.Visible), candidate = ((this.linkToast != null) ? this.candidateId : StringTable.GetEntry74()), top = this.TopMost, transferring = this.transferring, viewportX = this.browser.Viewport.X, viewportY = this.browser.Viewport.Y, viewportWidth = this.browser.Viewport.Width, viewportHeight = this.browser.Viewport.Height, clientWidth = this.ClientSize.Width, clientHeight = this.ClientSize.Height, raster = this.browser.RasterizationScale, memory = this.memoryLow, gc = this.idleCollections, gcMs = this.lastIdleGcMs, vpMs = this.lastViewportMs, vpFallbacks = this.viewportFallbacks, vpRecoveries = this.viewportRecoveries, holdFailures = this.holdFailures, token = this.transferToken, ax = this.anchor.X, ay = this.anchor.Y }));
                 }
-                Point point = this.GetCursorPosition();
-                Point point2 = this.GetClientOrigin();
+                Point cursor = this.GetCursorPosition();
+                Point clientOrigin = this.GetClientOrigin();
                 // Cursor movement counts as interaction only within 220 px of the eye on both
                 // axes. Movement elsewhere on screen does not keep the window out of the idle
                 // state.
-                if (point != this.lastCursor && Math.Abs(point.X - point2.X - this.eyeX) < 220.0 && Math.Abs(point.Y - point2.Y - this.eyeY) < 220.0) {
+                if (cursor != this.lastCursor && Math.Abs(cursor.X - clientOrigin.X - this.eyeX) < 220.0 && Math.Abs(cursor.Y - clientOrigin.Y - this.eyeY) < 220.0) {
                     this.lastInteraction = DateTime.UtcNow;
                 }
                 // The idle state needs the main view or tray-hidden, no drag, transfer or busy
                 // work, and more than 8 seconds since both the last new content and the last
                 // nearby interaction.
-                bool w = (this.view == StringTable.GetEntry66() || this.hiddenToTray) && !this.transferring && !this.dragging && !this.preparingViewport && !this.coreBusy && (this.nativeBrowser == null || !this.nativeBrowser.HasActivity) && (DateTime.UtcNow - this.lastContent).TotalSeconds > 8.0 && (DateTime.UtcNow - this.lastInteraction).TotalSeconds > 8.0;
-                this.SetMemoryLevel(w);
-                if (!w) {
+                bool idle = (this.view == StringTable.GetEntry66() || this.hiddenToTray) && !this.transferring && !this.dragging && !this.preparingViewport && !this.coreBusy && (this.downloadManager == null || !this.downloadManager.HasActivity) && (DateTime.UtcNow - this.lastContent).TotalSeconds > 8.0 && (DateTime.UtcNow - this.lastInteraction).TotalSeconds > 8.0;
+                this.SetMemoryLevel(idle);
+                if (!idle) {
                     this.collectedForIdle = false;
                 }
                 else {
@@ -167,29 +166,27 @@ namespace App.Downloads {
                 }
                 // This compares against lastCursor before it is updated here. The interaction
                 // check above relies on the same old value.
-                bool flag = point != this.lastCursor;
-                if (flag) {
-                    this.lastCursor = point;
+                bool cursorMoved = cursor != this.lastCursor;
+                if (cursorMoved) {
+                    this.lastCursor = cursor;
                     this.lastMouse = DateTime.UtcNow;
                 }
                 // Gaze updates happen when the cursor moved or on every 20th tick, but never while
                 // hidden or before a gaze hold expires.
-                if (!this.hiddenToTray && (flag || this.ticks % 20 == 0) && DateTime.UtcNow >= this.gazeHoldUntil) {
-                    Point point3 = this.GetClientOrigin();
-                    double v = 0.0;
-                    double v2 = 0.0;
-                    double num = (double)point.X - (double)point3.X - (double)this.eyeX;
-                    double num2 = (double)point.Y - (double)point3.Y - (double)this.eyeY;
+                if (!this.hiddenToTray && (cursorMoved || this.ticks % 20 == 0) && DateTime.UtcNow >= this.gazeHoldUntil) {
+                    Point gazeOrigin = this.GetClientOrigin();
+                    double dx = cursor.X - gazeOrigin.X - this.eyeX;
+                    double dy = cursor.Y - gazeOrigin.Y - this.eyeY;
                     // Adding 42 to the distance keeps each component below 1 and makes the gaze
                     // ease in near the eye. For example, dx = 58 and dy = 0 gives 58 + 42 = 100,
                     // so v = 0.58.
-                    double num3 = Math.Sqrt(num * num + num2 * num2) + 42.0;
-                    v = num / num3;
-                    v2 = num2 / num3;
+                    double distance = Math.Sqrt(dx * dx + dy * dy) + 42.0;
+                    double gazeX = dx / distance;
+                    double gazeY = dy / distance;
                     // The third argument says whether the cursor is within 160 px of the eye on
                     // both axes. The last argument subtracts the 42 again, so the page receives
                     // the true distance.
-                    await this.browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString584() + v.ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry71() + v2.ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry71() + ((Math.Abs(point.X - point3.X - this.eyeX) < 160.0 && Math.Abs(point.Y - point3.Y - this.eyeY) < 160.0) ? StringTable.GetEntry254() : StringTable.GetString564()) + StringTable.GetEntry71() + (num3 - 42.0).ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry69());
+                    await this.browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString584() + gazeX.ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry71() + gazeY.ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry71() + ((Math.Abs(cursor.X - gazeOrigin.X - this.eyeX) < 160.0 && Math.Abs(cursor.Y - gazeOrigin.Y - this.eyeY) < 160.0) ? StringTable.GetEntry254() : StringTable.GetString564()) + StringTable.GetEntry71() + (distance - 42.0).ToString(CultureInfo.InvariantCulture) + StringTable.GetEntry69());
                 }
             }
             catch (Exception ex) {
@@ -247,10 +244,10 @@ namespace App.Downloads {
             this.updateRequested = false;
             this.updateBusy = true;
             this.updateStatus = StringTable.GetEntry63();
-            string text = null;
+            string helperPath = null;
             try {
                 this.StartCheckForUpdatesAsync();
-                string environmentVariable = Environment.GetEnvironmentVariable(StringTable.GetEntry355());
+                string folder = Environment.GetEnvironmentVariable(StringTable.GetEntry355());
                 // The release is fetched again so the install uses current release data rather
                 // than what an earlier check left behind.
                 this.availableUpdate = await UpdateChecker.FetchLatestReleaseAsync(UpdateChecker.GetFileVersion(this.UpdateLauncher));
@@ -258,11 +255,10 @@ namespace App.Downloads {
                     this.updateStatus = StringTable.GetString572();
                     return;
                 }
-                string helper = await UpdateChecker.DownloadReleaseAsync(this.availableUpdate, environmentVariable);
-                text = helper;
+                helperPath = await UpdateChecker.DownloadReleaseAsync(this.availableUpdate, folder);
                 // The core may have become busy during the download, so the check is repeated
                 // before launching. In that case the downloaded file is deleted in finally,
-                // because text still holds its path.
+                // because helperPath still holds its path.
                 if (this.coreBusy) {
                     this.updateRequested = true;
                     this.updateStatus = StringTable.GetEntry212();
@@ -275,7 +271,7 @@ namespace App.Downloads {
                     .Append(StringTable.GetString577())
                     .Append(this.availableUpdate.sha256)
                     .ToString();
-                using (Process process = Process.Start(new ProcessStartInfo(text, arguments) {
+                using (Process process = Process.Start(new ProcessStartInfo(helperPath, arguments) {
                     UseShellExecute = false,
                     CreateNoWindow = true
                 })) {
@@ -287,7 +283,7 @@ namespace App.Downloads {
                 }
                 // The path is cleared once the helper is running, so finally does not delete a
                 // file the helper is using.
-                text = null;
+                helperPath = null;
                 this.updateStatus = StringTable.GetEntry213();
                 this.DispatchBridgeAction(new Dictionary<string, object> {
                     {
@@ -300,9 +296,9 @@ namespace App.Downloads {
                 this.updateStatus = StringTable.GetEntry211();
             }
             finally {
-                if (text != null) {
+                if (helperPath != null) {
                     try {
-                        File.Delete(text);
+                        File.Delete(helperPath);
                     }
                     catch {
                     }
@@ -315,16 +311,16 @@ namespace App.Downloads {
             if (!this.preview || this.view != StringTable.GetEntry66() || this.transferring) {
                 return;
             }
-            Point value = this.GetClientOrigin();
-            Point point = new Point(value.X + (int)(this.screenLeft + this.screenWidth / 2.0), value.Y + (int)(this.screenTop + this.screenHeight / 2.0));
+            Point clientOrigin = this.GetClientOrigin();
+            Point start = new Point(clientOrigin.X + (int)(this.screenLeft + this.screenWidth / 2.0), clientOrigin.Y + (int)(this.screenTop + this.screenHeight / 2.0));
             Point end = new Point((int)CompanionForm.ReadNumberSetting(spec, StringTable.GetEntry95()), (int)CompanionForm.ReadNumberSetting(spec, StringTable.GetEntry96()));
             // The step count is clamped to 8–90, with 30 when absent. Each step waits 16 ms, so 30
             // steps take about 0.5 s.
-            int num = Math.Max(8, Math.Min(90, spec.ContainsKey(StringTable.GetString586()) ? Convert.ToInt32(spec[StringTable.GetString586()]) : 30));
+            int steps = Math.Max(8, Math.Min(90, spec.ContainsKey(StringTable.GetString586()) ? Convert.ToInt32(spec[StringTable.GetString586()]) : 30));
             try {
-                this.diagnosticDragCursor = point;
-                this.down = point;
-                this.jellyCursor = point;
+                this.diagnosticDragCursor = start;
+                this.down = start;
+                this.jellyCursor = start;
                 this.origin = this.GetSurfaceOffset();
                 this.pressBegan = DateTime.UtcNow;
                 this.moved = false;
@@ -332,9 +328,9 @@ namespace App.Downloads {
                 this.allowDrag = true;
                 this.clickEligible = false;
                 await this.browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString587());
-                for (int i = 1; i <= num; i++) {
-                    // Integer interpolation reaches the end point exactly at i == num.
-                    this.diagnosticDragCursor = new Point(point.X + (end.X - point.X) * i / num, point.Y + (end.Y - point.Y) * i / num);
+                for (int i = 1; i <= steps; i++) {
+                    // Integer interpolation reaches the end point exactly at i == steps.
+                    this.diagnosticDragCursor = new Point(start.X + (end.X - start.X) * i / steps, start.Y + (end.Y - start.Y) * i / steps);
                     this.ContinueDrag();
                     await Task.Delay(16);
                 }

@@ -26,8 +26,8 @@ internal sealed partial class CompanionForm : Form
 		await viewportGate.WaitAsync();
 		LayeredOverlay presented = null;
 		string frameId = null;
-		var injected = false;
-		var injectedPaint = false;
+		var failed = false;
+		var paintDisabled = false;
 		var errorCode = 0;
 		var phase = StringTable.GetString549();
 		var desiredView = view;
@@ -70,7 +70,7 @@ internal sealed partial class CompanionForm : Form
 						// browser has presented a frame, so the screen is never blank between the
 						// two. If the overlay can't be presented, holdFailures is counted and the
 						// move runs without one.
-						if (presented.TryPresent(ConsumeFlag(StringTable.GetString552()))) { if (!hiddenToTray) presented.Show(this); browser.WaitForPresent(); phase = StringTable.GetString553(); browser.SetPaintEnabled(false); injectedPaint = true; } else { holdFailures++; presented.Dispose(); presented = null; }
+						if (presented.TryPresent(ConsumeFlag(StringTable.GetString552()))) { if (!hiddenToTray) presented.Show(this); browser.WaitForPresent(); phase = StringTable.GetString553(); browser.SetPaintEnabled(false); paintDisabled = true; } else { holdFailures++; presented.Dispose(); presented = null; }
 					}
 				}
 				phase = StringTable.GetString554();
@@ -105,12 +105,12 @@ internal sealed partial class CompanionForm : Form
 				phase = StringTable.GetEntry169();
 				// Painting resumes and a frame is presented before the overlay closes, so the
 				// overlay is never removed over an unpainted browser.
-				if (injectedPaint)
+				if (paintDisabled)
 				{
 					ThrowIfFlagged(StringTable.GetEntry169());
 					browser.SetPaintEnabled(true);
 					browser.WaitForPresent();
-					injectedPaint = false;
+					paintDisabled = false;
 				}
 				if (presented != null)
 				{
@@ -139,7 +139,7 @@ internal sealed partial class CompanionForm : Form
 			catch (COMException comException)
 			{
 				// Only COM failures are reported. ObjectDisposedException ends the call silently.
-				injected = true;
+				failed = true;
 				errorCode = comException.HResult;
 				viewportFallbacks++;
 			}
@@ -148,7 +148,7 @@ internal sealed partial class CompanionForm : Form
 				// The frame entry and the paint state are always restored here, even on early
 				// return or exception, so painting is never left disabled.
 				if (frameId != null) viewportFrames.Remove(frameId);
-				if (injectedPaint)
+				if (paintDisabled)
 				{
 					try
 					{
@@ -159,7 +159,7 @@ internal sealed partial class CompanionForm : Form
 					}
 					catch (COMException paintException)
 					{
-						injected = true;
+						failed = true;
 						errorCode = paintException.HResult;
 					}
 				}
@@ -172,7 +172,7 @@ internal sealed partial class CompanionForm : Form
 			}
 			// Reported after cleanup but while still holding the gate, with the phase that was
 			// reached when the failure happened.
-			if (injected) await ReportStateAsync(token, desiredView, phase, errorCode);
+			if (failed) await ReportStateAsync(token, desiredView, phase, errorCode);
 		}
 		finally
 		{
@@ -264,10 +264,10 @@ if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), St
 			if(dockEdge!=0&&(view==StringTable.GetEntry66()||next==StringTable.GetEntry66()))
 			{
 				var workingArea=GetDockBounds();
-				var bodyCandidate=new Point(workingArea.X+workingArea.Width/2-AX-34,workingArea.Y+workingArea.Height/2-AY-34);
-				// The window body is used as the origin only if a CW×CH box at that point contains
+				var bodyCandidate=new Point(workingArea.X+workingArea.Width/2-OrbLeft-OrbSize/2,workingArea.Y+workingArea.Height/2-OrbTop-OrbSize/2);
+				// The window body is used as the origin only if a PageWidth×PageHeight box at that point contains
 				// both rectangles.
-				if(new Rectangle(bodyCandidate,new Size(CW,CH)).Contains(participants)) bodyOrigin=bodyCandidate;
+				if(new Rectangle(bodyCandidate,new Size(PageWidth,PageHeight)).Contains(participants)) bodyOrigin=bodyCandidate;
 			}
 			// A geometric move is used for long or oversized moves, where one window can't cover
 			// both rectangles: more than 620 px apart, or a union wider than 944 or taller than
@@ -280,8 +280,8 @@ if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), St
 			ApplyWindowRegion();
 			if (geometric)
 			{
-				int arrivalX = next == StringTable.GetEntry66() ? AX + (OS - targetRect.Width) / 2 : 272;
-				int arrivalY = next == StringTable.GetEntry66() ? AY + (OS - targetRect.Height) / 2 : 370;
+				int arrivalX = next == StringTable.GetEntry66() ? OrbLeft + (OrbSize - targetRect.Width) / 2 : 272;
+				int arrivalY = next == StringTable.GetEntry66() ? OrbTop + (OrbSize - targetRect.Height) / 2 : 370;
 				pendingOrigin = new Point(targetRect.X - arrivalX, targetRect.Y - arrivalY);
 				pendingArrival = new Dictionary<string, object>
 				{
@@ -292,7 +292,7 @@ if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), St
 					{ StringTable.GetString568(), StringTable.GetString569() },
 					{ StringTable.GetString570(), 180 }
 				};
-				var departure = new TransitionInfo<int, string, string, Dictionary<string, object>, Dictionary<string, object>, string, int>(transferToken, next, sourceView, BuildBoundsMessage(sourceRect, captureOrigin, (int)sourceRight), BuildBoundsMessage(sourceRect, captureOrigin, (int)sourceRight), StringTable.GetString571(), 160);
+				var departure = new TransitionInfo<int, string, string, Dictionary<string, object>, Dictionary<string, object>, string, int>(transferToken, next, sourceView, BuildBoundsMessage(sourceRect, captureOrigin, (int)screenRadius), BuildBoundsMessage(sourceRect, captureOrigin, (int)screenRadius), StringTable.GetString571(), 160);
 				// The departure plays in the current area padded by 64. The arrival is kept in
 				// pendingArrival and pendingOrigin for the next step.
 				await PositionOverlayAsync(ComputeDirtyRect(screenLeft, screenTop, screenWidth, screenHeight, 64), StringTable.GetString546() + json.Serialize(departure) + StringTable.GetEntry69(), null);
@@ -300,10 +300,10 @@ if(!new HashSet<string>{ StringTable.GetEntry66(), StringTable.GetEntry108(), St
 			else
 			{
 				// Without a body origin, the window spans the union plus a 40 px margin, clamped
-				// to CW×CH.
+				// to PageWidth×PageHeight.
 				var receiveOrigin = bodyOrigin ?? new Point(participants.Left - 40, participants.Top - 40);
-				var transition = new TransitionStep<int, string, string, Dictionary<string, object>, Dictionary<string, object>, Dictionary<string, object>, string, int>(transferToken, next, sourceView, arrivalPayload, BuildBoundsMessage(sourceRect,receiveOrigin,(int)sourceRight), BuildBoundsMessage(targetRect,receiveOrigin,next==StringTable.GetEntry66()?Math.Min(targetRect.Width,targetRect.Height)/2:next==StringTable.GetEntry108()?30:32), StringTable.GetString544(), bodyOrigin.HasValue ? 235 : next==StringTable.GetEntry66() ? 220 : 360);
-				await PositionOverlayAsync(bodyOrigin.HasValue ? ComputeDirtyRect(participants.X - receiveOrigin.X, participants.Y - receiveOrigin.Y, participants.Width, participants.Height, 32) : new Rectangle(0, 0, Math.Min(CW,participants.Width+80),Math.Min(CH,participants.Height+80)), StringTable.GetString546() + json.Serialize(transition) + StringTable.GetEntry69(), receiveOrigin);
+				var transition = new TransitionStep<int, string, string, Dictionary<string, object>, Dictionary<string, object>, Dictionary<string, object>, string, int>(transferToken, next, sourceView, arrivalPayload, BuildBoundsMessage(sourceRect,receiveOrigin,(int)screenRadius), BuildBoundsMessage(targetRect,receiveOrigin,next==StringTable.GetEntry66()?Math.Min(targetRect.Width,targetRect.Height)/2:next==StringTable.GetEntry108()?30:32), StringTable.GetString544(), bodyOrigin.HasValue ? 235 : next==StringTable.GetEntry66() ? 220 : 360);
+				await PositionOverlayAsync(bodyOrigin.HasValue ? ComputeDirtyRect(participants.X - receiveOrigin.X, participants.Y - receiveOrigin.Y, participants.Width, participants.Height, 32) : new Rectangle(0, 0, Math.Min(PageWidth,participants.Width+80),Math.Min(PageHeight,participants.Height+80)), StringTable.GetString546() + json.Serialize(transition) + StringTable.GetEntry69(), receiveOrigin);
 			}
 		}
 catch(Exception e){ReportFailure(e);}

@@ -159,7 +159,7 @@ namespace App.Downloads
 			{
 				FixtureFilterState filter = new FixtureFilterState();
 				filter.environment = environment;
-				filter.session2 = this;
+				filter.session = this;
 				fixture = host.diagnostics ? Environment.GetEnvironmentVariable(StringTable.GetString646()) : null;
 				if (string.IsNullOrEmpty(fixture)) return;
 				// A fixture requires diagnostics mode and an existing directory. It is refused

@@ -38,13 +38,13 @@ namespace App.Downloads {
             }
         }
         private async Task StartOfficialAsync(string id,Dictionary<string,object> request){
-            string url=GetStringOrDefault(request,StringTable.GetString697(),StringTable.GetEntry74()),osPath=Path.GetFullPath(GetStringOrDefault(request,StringTable.GetString681(),StringTable.GetEntry74()));
+            string url=GetStringOrDefault(request,StringTable.GetString697(),StringTable.GetEntry74()),directory=Path.GetFullPath(GetStringOrDefault(request,StringTable.GetString681(),StringTable.GetEntry74()));
             // Only an absolute address on the one allowed scheme and host, with no user info, an
             // existing target folder and an unused id may start.
-            Uri uri;if(!Uri.TryCreate(url,UriKind.Absolute,out uri)||uri.Scheme!=StringTable.GetEntry236()||uri.Host!=StringTable.GetEntry266()||uri.UserInfo.Length!=0||!Directory.Exists(osPath)||officialDownloads.ContainsKey(id))throw new InvalidDataException();
+            Uri uri;if(!Uri.TryCreate(url,UriKind.Absolute,out uri)||uri.Scheme!=StringTable.GetEntry236()||uri.Host!=StringTable.GetEntry266()||uri.UserInfo.Length!=0||!Directory.Exists(directory)||officialDownloads.ContainsKey(id))throw new InvalidDataException();
             // The session stays registered only while Run is pending, and it is disposed even when
             // Run throws.
-            var download=new DownloadSession(this,id,url,osPath,GetStringOrDefault(request,StringTable.GetString762(),StringTable.GetEntry74()),GetStringOrDefault(request,StringTable.GetString699(),StringTable.GetEntry74()).Equals(StringTable.GetEntry254(),StringComparison.OrdinalIgnoreCase),GetStringOrDefault(request,StringTable.GetString700(),StringTable.GetEntry74()).Equals(StringTable.GetEntry254(),StringComparison.OrdinalIgnoreCase),!(GetStringOrDefault(request,StringTable.GetString763(),StringTable.GetEntry254()).Equals(StringTable.GetString564(),StringComparison.OrdinalIgnoreCase)));officialDownloads.Add(id,download);try{await download.Run();}finally{officialDownloads.Remove(id);download.Dispose();}
+            var download=new DownloadSession(this,id,url,directory,GetStringOrDefault(request,StringTable.GetString762(),StringTable.GetEntry74()),GetStringOrDefault(request,StringTable.GetString699(),StringTable.GetEntry74()).Equals(StringTable.GetEntry254(),StringComparison.OrdinalIgnoreCase),GetStringOrDefault(request,StringTable.GetString700(),StringTable.GetEntry74()).Equals(StringTable.GetEntry254(),StringComparison.OrdinalIgnoreCase),!(GetStringOrDefault(request,StringTable.GetString763(),StringTable.GetEntry254()).Equals(StringTable.GetString564(),StringComparison.OrdinalIgnoreCase)));officialDownloads.Add(id,download);try{await download.Run();}finally{officialDownloads.Remove(id);download.Dispose();}
         }
         private async Task ControlOfficialAsync(string id,Dictionary<string,object> request){
             DownloadSession download=null;bool ok=officialDownloads.TryGetValue(GetStringOrDefault(request,StringTable.GetEntry251(),StringTable.GetEntry74()),out download)&&download.Control(GetStringOrDefault(request,StringTable.GetEntry123(),StringTable.GetEntry74()));

@@ -15,21 +15,21 @@ private sealed partial class DownloadSession:IDisposable {
 /// </summary>
 async System.Threading.Tasks.Task<bool> PromptChoiceAsync() {
 if(this.clicked) return false;
-object context = null;
+object choice = null;
 // A queued choice is sent once and then cleared, so the next call does not resend it; the third
 // value is false here and true when only re-sending the current selection.
 if(this.pendingChoice.Length!=0) {
-context=new VerifiedSignature<string,string,bool>(this.pendingChoice,this.listing,false);
+choice=new ListingChoice<string,string,bool>(this.pendingChoice,this.listing,false);
 this.chosenFile=this.pendingChoice;
 this.pendingChoice=StringTable.GetEntry74();
 }
-else if(this.selectingFile) context=new VerifiedSignature<string,string,bool>(this.chosenFile,this.listing,true);
-string listingKey = await this.web.CoreWebView2.ExecuteScriptAsync(StringTable.GetString907()+this.host.json.Serialize(context)+StringTable.GetEntry69());
+else if(this.selectingFile) choice=new ListingChoice<string,string,bool>(this.chosenFile,this.listing,true);
+string replyJson = await this.web.CoreWebView2.ExecuteScriptAsync(StringTable.GetString907()+this.host.json.Serialize(choice)+StringTable.GetEntry69());
 // The session can finish while the script runs; its reply is then ignored.
 if(this.finished) return true;
-var entry2 = this.host.json.Deserialize<Dictionary<string,object>>(listingKey);
-string label2 = DownloadManager.GetStringOrDefault(entry2,StringTable.GetString908(),StringTable.GetEntry74());
-string action = DownloadManager.GetStringOrDefault(entry2,StringTable.GetString909(),StringTable.GetEntry74());
+var reply = this.host.json.Deserialize<Dictionary<string,object>>(replyJson);
+string replyListing = DownloadManager.GetStringOrDefault(reply,StringTable.GetString908(),StringTable.GetEntry74());
+string action = DownloadManager.GetStringOrDefault(reply,StringTable.GetString909(),StringTable.GetEntry74());
 if(action == StringTable.GetString639()) {
 // The wait clock starts on the first such reply only, so the 30-second limit counts from the first
 // reply and is not reset by later ones.
@@ -75,8 +75,8 @@ this.chosenFile=StringTable.GetEntry74();
 this.listing=StringTable.GetEntry74();
 }
 // A reply still carrying the listing being left is stale, so it is not rendered.
-if(this.awaitingListing==label2) return true;
-var items = (IList)entry2[StringTable.GetString920()];
+if(this.awaitingListing==replyListing) return true;
+var items = (IList)reply[StringTable.GetString920()];
 if(items.Count==0) {
 // An empty listing keeps polling while a change is pending or the chooser is shown; otherwise it
 // returns false.
@@ -89,15 +89,15 @@ this.awaitingListing=StringTable.GetEntry74();
 // A single item is chosen without showing the chooser only when there is no way back and the
 // item's flag is false; the choice is sent on the next call.
 if(items.Count==1&&!allowBack&&!Convert.ToBoolean(((Dictionary<string,object>)items[0])[StringTable.GetEntry165()])) {
-this.listing=label2;
+this.listing=replyListing;
 this.pendingChoice=DownloadManager.GetStringOrDefault((Dictionary<string,object>)items[0],StringTable.GetString636(),StringTable.GetEntry74());
 return true;
 }
 // The chooser is rebuilt only for a new listing or when hidden, so repeated replies do not redraw
 // it.
-if(this.listing!=label2 || !this.chooser.Visible) {
+if(this.listing!=replyListing || !this.chooser.Visible) {
 this.PopulateChooser(items);
-this.listing=label2;
+this.listing=replyListing;
 this.chooser.Show();
 this.chooser.BringToFront();
 this.label.BringToFront();
@@ -144,78 +144,78 @@ this.working=false;
 }
 private sealed class WebPage {
 public CoreWebView2 core;
-public DownloadSession owner15;
+public DownloadSession owner;
 public void OnNewWindowRequested(object sender,CoreWebView2NewWindowRequestedEventArgs e) {
 // Marked handled first so no popup window opens even when the URL is refused.
 e.Handled=true;
-if(this.owner15.finished) return;
+if(this.owner.finished) return;
 if(DownloadManager.IsUrlAllowed(e.Uri,DownloadSession.origins)) {
 try {
 this.core.Navigate(e.Uri);
 }
 catch {
-DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString925()));
+DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString925()));
 }
 }
-else DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString926()));
+else DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString926()));
 }
 public void OnDownloadStarting(object sender,CoreWebView2DownloadStartingEventArgs e) {
-this.owner15.WriteTrace(StringTable.GetString927(),this.owner15.activeNavigation);
-if(this.owner15.finished||this.owner15.loginOnly||(object)this.owner15.operation != null||!DownloadManager.IsUrlAllowed(e.DownloadOperation.Uri,DownloadSession.origins)) {
+this.owner.WriteTrace(StringTable.GetString927(),this.owner.activeNavigation);
+if(this.owner.finished||this.owner.loginOnly||(object)this.owner.operation != null||!DownloadManager.IsUrlAllowed(e.DownloadOperation.Uri,DownloadSession.origins)) {
 e.Cancel=true;
 return;
 }
 // An explicitly requested name takes precedence over the file picked in the chooser.
-string expectedName=this.owner15.requestedFile.Length>0?this.owner15.requestedFile:this.owner15.chosenFile;
+string expectedName=this.owner.requestedFile.Length>0?this.owner.requestedFile:this.owner.chosenFile;
 // Inside a folder a name must have been requested, and names are compared after sanitizing,
 // ignoring case.
-if((this.owner15.enteredFolder&&this.owner15.requestedFile.Length==0)||(!string.IsNullOrEmpty(expectedName) && !string.Equals(DownloadSession.SanitizeFileName(expectedName),DownloadSession.SanitizeFileName(Path.GetFileName(e.ResultFilePath)),StringComparison.OrdinalIgnoreCase))) {
+if((this.owner.enteredFolder&&this.owner.requestedFile.Length==0)||(!string.IsNullOrEmpty(expectedName) && !string.Equals(DownloadSession.SanitizeFileName(expectedName),DownloadSession.SanitizeFileName(Path.GetFileName(e.ResultFilePath)),StringComparison.OrdinalIgnoreCase))) {
 e.Cancel=true;
-DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString928()));
+DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString928()));
 return;
 }
 long expectedSize;
 // A size check that runs only with diagnostics on and a positive size in the environment; an
 // unknown total size fails it.
-if(this.owner15.host.diagnostics&&long.TryParse(Environment.GetEnvironmentVariable(StringTable.GetString929()),out expectedSize)&&expectedSize>0&&(!e.DownloadOperation.TotalBytesToReceive.HasValue||checked((long)e.DownloadOperation.TotalBytesToReceive.Value)!=expectedSize)) {
+if(this.owner.host.diagnostics&&long.TryParse(Environment.GetEnvironmentVariable(StringTable.GetString929()),out expectedSize)&&expectedSize>0&&(!e.DownloadOperation.TotalBytesToReceive.HasValue||checked((long)e.DownloadOperation.TotalBytesToReceive.Value)!=expectedSize)) {
 e.Cancel=true;
-DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString930()));
+DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString930()));
 return;
 }
 try {
 // An unknown total size passes this check; the conversion is checked, so an overflow lands in the
 // catch and cancels.
-if(this.owner15.directTicket!=null&&e.DownloadOperation.TotalBytesToReceive.HasValue&&checked((long)e.DownloadOperation.TotalBytesToReceive.Value)!=this.owner15.directTicket.Size) {
+if(this.owner.directTicket!=null&&e.DownloadOperation.TotalBytesToReceive.HasValue&&checked((long)e.DownloadOperation.TotalBytesToReceive.Value)!=this.owner.directTicket.Size) {
 e.Cancel=true;
-DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString931()));
+DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString931()));
 return;
 }
-if(!this.owner15.transferClock.IsRunning) this.owner15.transferClock.Start();
-this.owner15.downloadHost=new Uri(e.DownloadOperation.Uri).Host;
-this.owner15.name=DownloadSession.SanitizeFileName(this.owner15.directTicket!=null?this.owner15.directTicket.Name:Path.GetFileName(e.ResultFilePath));
-this.owner15.files=new FileStore(this.owner15.host.data,this.owner15.directory);
+if(!this.owner.transferClock.IsRunning) this.owner.transferClock.Start();
+this.owner.downloadHost=new Uri(e.DownloadOperation.Uri).Host;
+this.owner.name=DownloadSession.SanitizeFileName(this.owner.directTicket!=null?this.owner.directTicket.Name:Path.GetFileName(e.ResultFilePath));
+this.owner.files=new FileStore(this.owner.host.data,this.owner.directory);
 // The download is redirected into the session's store instead of the path the browser proposed.
-e.ResultFilePath=this.owner15.files.TransferPath;
+e.ResultFilePath=this.owner.files.TransferPath;
 e.Handled=true;
-this.owner15.operation=e.DownloadOperation;
-this.owner15.state = StringTable.GetEntry63();
-this.owner15.RefreshProgress();
+this.owner.operation=e.DownloadOperation;
+this.owner.state = StringTable.GetEntry63();
+this.owner.RefreshProgress();
 // The speed baseline starts here so the first tick measures from the moment the download began.
-this.owner15.lastTick=((long)Environment.TickCount) & int.MaxValue;
-this.owner15.operation.StateChanged+=this.OnDownloadStateChanged;
-this.owner15.ReportDownloadState();
-if(!this.owner15.finished) {
-this.owner15.form.Hide();
+this.owner.lastTick=((long)Environment.TickCount) & int.MaxValue;
+this.owner.operation.StateChanged+=this.OnDownloadStateChanged;
+this.owner.ReportDownloadState();
+if(!this.owner.finished) {
+this.owner.form.Hide();
 core.Navigate(StringTable.GetString668());
 }
 }
 catch {
 e.Cancel=true;
-DownloadManager.ObserveTask(this.owner15.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString932()));
+DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString932()));
 }
 }
 private void OnDownloadStateChanged(object sender,object args) {
-this.owner15.ReportDownloadState();
+this.owner.ReportDownloadState();
 }
 }
 async void OnResponseReceivedAsync(object sender,CoreWebView2WebResourceResponseReceivedEventArgs e) {

@@ -43,10 +43,10 @@ sealed partial class DownloadSession:IDisposable{
   // A null ticket means neither path produced a transfer, so the caller may fall back.
   directTicket=discardCache?await ticketClient.CopyFileAsync(url,code,Path.Combine(host.data,StringTable.GetString1010()),sourceCancellation.Token):await ticketClient.ResolveLinkAsync(url,code,sourceCancellation.Token);
   if(finished)return true;if(directTicket==null)return false;
-  long staleFixtureSize=0;
+  long expectedSize=0;
   // In diagnostics mode, a positive size from the environment that differs from the ticket size
   // ends the session with an error status instead of starting the transfer.
-  if(host.diagnostics&&long.TryParse(Environment.GetEnvironmentVariable(StringTable.GetString929()),out staleFixtureSize)&&staleFixtureSize>0&&directTicket.Size!=staleFixtureSize){ObserveTask(ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString930()));return true;}
+  if(host.diagnostics&&long.TryParse(Environment.GetEnvironmentVariable(StringTable.GetString929()),out expectedSize)&&expectedSize>0&&directTicket.Size!=expectedSize){ObserveTask(ReportStatusAsync(StringTable.GetEntry245(),StringTable.GetString930()));return true;}
   resolutionStarted=DateTime.UtcNow;label.Text=StringTable.GetString1011();
   transferClock.Start();web.CoreWebView2.NavigateWithWebResourceRequest(sourceEnvironment.CreateWebResourceRequest(directTicket.Url,StringTable.GetString772(),null,StringTable.GetString1012()));
   return true;}catch(RateLimitException unavailable){retrySeconds=unavailable.RetrySeconds;ObserveTask(ReportStatusAsync(unavailable.State,unavailable.Message));return true;}

@@ -33,12 +33,12 @@ namespace App.Downloads {
                     } else {
                         // Only absolute URLs with the expected scheme are checked. Anything else,
                         // such as a blank page during a load, is skipped until the next check.
-                        if (!Uri.TryCreate(web.CoreWebView2.Source, UriKind.Absolute, out Uri u) || u.Scheme != StringTable.GetEntry236()) return;
-                        bool s = u.Host == StringTable.GetEntry266() && (u.AbsolutePath.StartsWith(StringTable.GetString986()) || u.AbsolutePath.StartsWith(StringTable.GetString987()));
-                        bool needsAccount = !loginOnly && (s || !string.IsNullOrEmpty(fixture));
-                        bool n = false;
-                        foreach (CoreWebView2Cookie c in await web.CoreWebView2.CookieManager.GetCookiesAsync(StringTable.GetString884())) if ((c.Name == StringTable.GetEntry315() || c.Name == StringTable.GetString988()) && !string.IsNullOrEmpty(c.Value)) n = true;
-                        if (!n || Convert.ToInt32(page[StringTable.GetString989()]) > 0) {
+                        if (!Uri.TryCreate(web.CoreWebView2.Source, UriKind.Absolute, out Uri source) || source.Scheme != StringTable.GetEntry236()) return;
+                        bool sharePage = source.Host == StringTable.GetEntry266() && (source.AbsolutePath.StartsWith(StringTable.GetString986()) || source.AbsolutePath.StartsWith(StringTable.GetString987()));
+                        bool needsAccount = !loginOnly && (sharePage || !string.IsNullOrEmpty(fixture));
+                        bool signedIn = false;
+                        foreach (CoreWebView2Cookie cookie in await web.CoreWebView2.CookieManager.GetCookiesAsync(StringTable.GetString884())) if ((cookie.Name == StringTable.GetEntry315() || cookie.Name == StringTable.GetString988()) && !string.IsNullOrEmpty(cookie.Value)) signedIn = true;
+                        if (!signedIn || Convert.ToInt32(page[StringTable.GetString989()]) > 0) {
                             // Losing the sign-in cookies, or the page still reporting a nonzero
                             // count, resets every click and code flag and clears the timer. The
                             // whole flow then starts over once sign-in completes.
@@ -53,7 +53,7 @@ namespace App.Downloads {
                             // Keeping the pre-sign-in navigation lets the first branch catch a
                             // reload that never arrives, and report it after 30 seconds.
                             documentBeforeSignIn = activeNavigation;
-                            WriteTrace(s ? StringTable.GetString993() : StringTable.GetString992(), activeNavigation);
+                            WriteTrace(sharePage ? StringTable.GetString993() : StringTable.GetString992(), activeNavigation);
                             web.CoreWebView2.Navigate(url);
                         } else if (loginOnly) {
                             if ((bool)page[StringTable.GetString994()]) await ReportStatusAsync(StringTable.GetString995(), StringTable.GetString996());
@@ -83,7 +83,7 @@ namespace App.Downloads {
                                 // listing. Any result other than the success value is reported as
                                 // an error, and clicked stays false.
                                 if (!clicked && rowAction) {
-                                    string selection = host.json.Serialize(new SignatureStart<string, string, bool>(chosenFile, listing, true));
+                                    string selection = host.json.Serialize(new RowActionStart<string, string, bool>(chosenFile, listing, true));
                                     Dictionary<string, object> result = host.json.Deserialize<Dictionary<string, object>>(await web.CoreWebView2.ExecuteScriptAsync(StringTable.GetString907() + selection + StringTable.GetEntry69()));
                                     if (DownloadManager.GetStringOrDefault(result, StringTable.GetString909(), StringTable.GetEntry74()) != StringTable.GetString1001()) await ReportStatusAsync(StringTable.GetEntry245(), StringTable.GetString1002());
                                     else clicked = true;

@@ -55,7 +55,7 @@ namespace App.Downloads {
                     core.WebResourceResponseReceived += OnResponseReceived;
                     core.WebResourceResponseReceived += OnRateLimited;
                     core.WebResourceResponseReceived += OnResponseReceivedAsync;
-                    WebPage page = new WebPage { core = core, owner15 = this };
+                    WebPage page = new WebPage { core = core, owner = this };
                     core.NewWindowRequested += page.OnNewWindowRequested;
                     core.DownloadStarting += page.OnDownloadStarting;
                     state = StringTable.GetEntry64();
@@ -73,13 +73,13 @@ namespace App.Downloads {
             /// </summary>
             private sealed class FixtureFilterState {
                 public CoreWebView2Environment environment;
-                public DownloadSession session2;
+                public DownloadSession session;
 
                 public void OnResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs args) {
                     Uri uri;
                     if (!Uri.TryCreate(args.Request.Uri, UriKind.Absolute, out uri)) return;
                     string name = Path.GetFileName(uri.AbsolutePath);
-                    string file = Path.Combine(session2.fixture, name.Length == 0 ? "index.html" : name);
+                    string file = Path.Combine(session.fixture, name.Length == 0 ? "index.html" : name);
                     if (!File.Exists(file)) { args.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", ""); return; }
                     string extension = Path.GetExtension(file).ToLowerInvariant();
                     string type = extension == ".html" || extension == ".htm" ? "text/html; charset=utf-8" : extension == ".json" ? "application/json; charset=utf-8" : extension == ".js" ? "text/javascript" : "application/octet-stream";

@@ -21,11 +21,11 @@ namespace App.Downloads {
     internal sealed class BoxEdges<T1,T2,T3,T4>{public T1 left{get;}public T2 top{get;}public T3 right{get;}public T4 bottom{get;}
         public BoxEdges(T1 left,T2 top,T3 right,T4 bottom){this.left=left;this.top=top;this.right=right;this.bottom=bottom;}}
     /// <summary>Serialized as the first viewport.</summary>
-    internal sealed class Rectangle2<T1,T2,T3,T4>{public T1 x{get;}public T2 y{get;}public T3 width{get;}public T4 height{get;}
-        public Rectangle2(T1 x,T2 y,T3 width,T4 height){this.x=x;this.y=y;this.width=width;this.height=height;}}
+    internal sealed class ViewportRect<T1,T2,T3,T4>{public T1 x{get;}public T2 y{get;}public T3 width{get;}public T4 height{get;}
+        public ViewportRect(T1 x,T2 y,T3 width,T4 height){this.x=x;this.y=y;this.width=width;this.height=height;}}
     /// <summary>Serialized as the dock's look.</summary>
-    internal sealed class Record10<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10>{public T1 edge{get;}public T2 width{get;}public T3 height{get;}public T4 centerX{get;}public T5 centerY{get;}public T6 preview{get;}public T7 expanded{get;}public T8 showProgress{get;}public T9 meter{get;}public T10 notice{get;}
-        public Record10(T1 edge,T2 width,T3 height,T4 centerX,T5 centerY,T6 preview,T7 expanded,T8 showProgress,T9 meter,T10 notice){this.edge=edge;this.width=width;this.height=height;this.centerX=centerX;this.centerY=centerY;this.preview=preview;this.expanded=expanded;this.showProgress=showProgress;this.meter=meter;this.notice=notice;}}
+    internal sealed class DockVisual<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10>{public T1 edge{get;}public T2 width{get;}public T3 height{get;}public T4 centerX{get;}public T5 centerY{get;}public T6 preview{get;}public T7 expanded{get;}public T8 showProgress{get;}public T9 meter{get;}public T10 notice{get;}
+        public DockVisual(T1 edge,T2 width,T3 height,T4 centerX,T5 centerY,T6 preview,T7 expanded,T8 showProgress,T9 meter,T10 notice){this.edge=edge;this.width=width;this.height=height;this.centerX=centerX;this.centerY=centerY;this.preview=preview;this.expanded=expanded;this.showProgress=showProgress;this.meter=meter;this.notice=notice;}}
     /// <summary>Serialized as a transfer between two views.</summary>
     internal sealed class BlitTransition<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11,T12>{public T1 from{get;}public T2 to{get;}public T3 geometric{get;}public T4 sourceX{get;}public T5 sourceY{get;}public T6 sourceWidth{get;}public T7 sourceHeight{get;}public T8 targetX{get;}public T9 targetY{get;}public T10 targetWidth{get;}public T11 targetHeight{get;}public T12 duration{get;}
         public BlitTransition(T1 from,T2 to,T3 geometric,T4 sourceX,T5 sourceY,T6 sourceWidth,T7 sourceHeight,T8 targetX,T9 targetY,T10 targetWidth,T11 targetHeight,T12 duration){this.from=from;this.to=to;this.geometric=geometric;this.sourceX=sourceX;this.sourceY=sourceY;this.sourceWidth=sourceWidth;this.sourceHeight=sourceHeight;this.targetX=targetX;this.targetY=targetY;this.targetWidth=targetWidth;this.targetHeight=targetHeight;this.duration=duration;}}
@@ -62,11 +62,11 @@ namespace App.Downloads {
     internal sealed class StatusValue<T1,T2>{public T1 status{get;}public T2 ok{get;}
         public StatusValue(T1 status,T2 ok){this.status=status;this.ok=ok;}}
     /// <summary>Serialized as the file a row action starts.</summary>
-    internal sealed class SignatureStart<T1,T2,T3>{public T1 file{get;}public T2 listing{get;}public T3 start{get;}
-        public SignatureStart(T1 file,T2 listing,T3 start){this.file=file;this.listing=listing;this.start=start;}}
+    internal sealed class RowActionStart<T1,T2,T3>{public T1 file{get;}public T2 listing{get;}public T3 start{get;}
+        public RowActionStart(T1 file,T2 listing,T3 start){this.file=file;this.listing=listing;this.start=start;}}
     /// <summary>Serialized as a choice sent to the share page.</summary>
-    internal sealed class VerifiedSignature<T1,T2,T3>{public T1 file{get;}public T2 listing{get;}public T3 resend{get;}
-        public VerifiedSignature(T1 file,T2 listing,T3 resend){this.file=file;this.listing=listing;this.resend=resend;}}
+    internal sealed class ListingChoice<T1,T2,T3>{public T1 file{get;}public T2 listing{get;}public T3 resend{get;}
+        public ListingChoice(T1 file,T2 listing,T3 resend){this.file=file;this.listing=listing;this.resend=resend;}}
     /// <summary>Serialized as a download session's snapshot, named as its diagnostics report names the same values.</summary>
     internal sealed class DownloadSummary<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11,T12,T13,T14,T15>{public T1 status{get;}public T2 message{get;}public T3 bytes{get;}public T4 totalBytes{get;}public T5 speed{get;}public T6 name{get;}public T7 path{get;}public T8 resumable{get;}public T9 cleanupPending{get;}public T10 retrySeconds{get;}public T11 transferHost{get;}public T12 directRequests{get;}public T13 accountReadable{get;}public T14 fixtureTicket{get;}public T15 downloadHost{get;}
         public DownloadSummary(T1 status,T2 message,T3 bytes,T4 totalBytes,T5 speed,T6 name,T7 path,T8 resumable,T9 cleanupPending,T10 retrySeconds,T11 transferHost,T12 directRequests,T13 accountReadable,T14 fixtureTicket,T15 downloadHost){this.status=status;this.message=message;this.bytes=bytes;this.totalBytes=totalBytes;this.speed=speed;this.name=name;this.path=path;this.resumable=resumable;this.cleanupPending=cleanupPending;this.retrySeconds=retrySeconds;this.transferHost=transferHost;this.directRequests=directRequests;this.accountReadable=accountReadable;this.fixtureTicket=fixtureTicket;this.downloadHost=downloadHost;}}
