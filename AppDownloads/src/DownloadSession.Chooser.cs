@@ -114,7 +114,7 @@ if(this.working||this.finished) return;
 this.working=true;
 try {
 try {
-if((object)this.operation != null) {
+if(this.operation != null) {
 this.RefreshProgress();
 // Masking with int.MaxValue keeps the tick count non-negative after TickCount wraps to negative
 // values.
@@ -127,11 +127,11 @@ this.previousBytes=this.lastBytes;
 this.lastTick=now;
 if(!this.paused) this.state = StringTable.GetEntry63();
 }
-else if((object)this.web.CoreWebView2 != null&&(DateTime.UtcNow-this.lastInspect).TotalMilliseconds>=(this.state == StringTable.GetString923()?750:120)) {
+else if(this.web.CoreWebView2 != null&&(DateTime.UtcNow-this.lastInspect).TotalMilliseconds>=(this.state == StringTable.GetString923()?750:120)) {
 this.lastInspect=DateTime.UtcNow;
 await this.CheckPageAsync();
 }
-this.timer.Interval = (object)this.operation != null ? 250 : 120;
+this.timer.Interval = this.operation != null ? 250 : 120;
 if(!this.finished) await this.PumpTransferAsync();
 }
 catch {
@@ -161,7 +161,7 @@ else DownloadManager.ObserveTask(this.owner.ReportStatusAsync(StringTable.GetEnt
 }
 public void OnDownloadStarting(object sender,CoreWebView2DownloadStartingEventArgs e) {
 this.owner.WriteTrace(StringTable.GetString927(),this.owner.activeNavigation);
-if(this.owner.finished||this.owner.loginOnly||(object)this.owner.operation != null||!DownloadManager.IsUrlAllowed(e.DownloadOperation.Uri,DownloadSession.origins)) {
+if(this.owner.finished||this.owner.loginOnly||this.owner.operation != null||!DownloadManager.IsUrlAllowed(e.DownloadOperation.Uri,DownloadSession.origins)) {
 e.Cancel=true;
 return;
 }
