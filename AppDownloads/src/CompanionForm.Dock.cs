@@ -125,7 +125,6 @@ namespace App.Downloads
         private string dockNotifiedCandidate;
         private Point firstClickPoint;
         private DateTime doubleClickUntil;
-        private bool swallowSecondClick;
         private long clickStarted;
         private ClickCatcherForm clickGuard;
         private Point? diagnosticClickPoint;
@@ -147,8 +146,6 @@ namespace App.Downloads
         private UpdatePromptForm updateNotice;
         private Rectangle lastNoticeBounds;
         private bool lastNoticeHidden;
-        private static EventHandler<CoreWebView2NavigationStartingEventArgs> navigationStartingHandler;
-        private static EventHandler<CoreWebView2NewWindowRequestedEventArgs> newWindowRequestedHandler;
 
         [DllImport("user32.dll", EntryPoint = "RegisterWindowMessage", CharSet = CharSet.Unicode)]
         private static extern uint RegisterWindowMessage(string message);

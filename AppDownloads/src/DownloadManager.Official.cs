@@ -51,6 +51,5 @@ namespace App.Downloads {
             // For this control command the reply waits until the download has fully finished.
             if(download!=null&&GetStringOrDefault(request,StringTable.GetEntry123(),StringTable.GetEntry74())==StringTable.GetEntry257())await download.Completion;
             await PostValueAsync(id,new StatusValue<string,bool>(StringTable.GetEntry65(),ok),null);}
-        [StructLayout(LayoutKind.Sequential)]private struct NativeRect{public int Left,Top,Right,Bottom;}
     }
 }
