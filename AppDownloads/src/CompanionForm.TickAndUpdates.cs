@@ -103,35 +103,35 @@ namespace App.Downloads {
                     this.stateDirty = false;
                     string statePath = System.IO.Path.Combine(this.data, StringTable.GetEntry77());
                     if (System.IO.File.Exists(statePath)) {
-                        string wanted = CompanionForm.ReadAllTextShared(statePath);
+                        string stateText = CompanionForm.ReadAllTextShared(statePath);
                         // Unchanged content is skipped. lastState is assigned only after the
                         // script call succeeds, so a failed push is retried on the next read.
-                        if (wanted != this.lastState) {
+                        if (stateText != this.lastState) {
                             this.lastContent = DateTime.UtcNow;
-                            Dictionary<string, object> dictionary = this.json.Deserialize<Dictionary<string, object>>(wanted);
-                            if (dictionary.ContainsKey(StringTable.GetEntry194())) {
-                                this.saveDirectory = (dictionary[StringTable.GetEntry194()] as string) ?? StringTable.GetEntry74();
+                            Dictionary<string, object> state = this.json.Deserialize<Dictionary<string, object>>(stateText);
+                            if (state.ContainsKey(StringTable.GetEntry194())) {
+                                this.saveDirectory = (state[StringTable.GetEntry194()] as string) ?? StringTable.GetEntry74();
                             }
                             // A missing key counts as receiving. A value that is not a bool makes
                             // the cast throw, and the catch below records the exception type in a
                             // data file.
-                            this.receiving = !dictionary.ContainsKey(StringTable.GetEntry167()) || (bool)dictionary[StringTable.GetEntry167()];
-                            this.coreBusy = dictionary.ContainsKey(StringTable.GetString579()) && (bool)dictionary[StringTable.GetString579()];
+                            this.receiving = !state.ContainsKey(StringTable.GetEntry167()) || (bool)state[StringTable.GetEntry167()];
+                            this.coreBusy = state.ContainsKey(StringTable.GetString579()) && (bool)state[StringTable.GetString579()];
                             if (this.updateRequested && !this.coreBusy) {
                                 this.StartInstallAsync();
                             }
-                            this.ApplySettings(dictionary);
-                            await this.browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString580() + wanted + StringTable.GetEntry69());
-                            this.lastState = wanted;
+                            this.ApplySettings(state);
+                            await this.browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetString580() + stateText + StringTable.GetEntry69());
+                            this.lastState = stateText;
                         }
                     }
                     string commandPath = System.IO.Path.Combine(this.data, StringTable.GetString581());
                     if (System.IO.File.Exists(commandPath)) {
-                        string text = CompanionForm.ReadAllTextShared(commandPath).Trim();
+                        string requestedView = CompanionForm.ReadAllTextShared(commandPath).Trim();
                         // The command file is deleted before navigating, so each request is acted
                         // on only once, even if navigation fails.
                         System.IO.File.Delete(commandPath);
-                        this.NavigateToViewAsync(text);
+                        this.NavigateToViewAsync(requestedView);
                     }
                     if (this.preview) {
                         await this.RunScenarioAsync();
