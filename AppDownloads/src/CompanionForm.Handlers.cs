@@ -161,7 +161,7 @@ namespace App.Downloads {
 
             public void OnMenuOpened(object sender, EventArgs e) { KeepMenuOnScreen(menu, menu.Bounds.Location); }
 
-            public void OnMenuOpeningUpdateChecks(object sender, System.ComponentModel.CancelEventArgs e) {
+            public void OnMenuOpeningSyncChecks(object sender, System.ComponentModel.CancelEventArgs e) {
                 clipboardSwitch.Checked = owner.receiving;
                 soundSwitch.Checked = owner.soundEnabled;
             }
