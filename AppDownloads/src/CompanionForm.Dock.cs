@@ -447,7 +447,7 @@ namespace App.Downloads
             if (visual != dockVisual)
             {
                 dockVisual = visual;
-                browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetEntry68() + json.Serialize(new DockVisual<int, int, int, int, int, bool, bool, bool, bool, bool>(dockEdge, bounds.Width, bounds.Height, center.X, center.Y, dockPreview, DockExpanded, dockShowProgress, docked && DockMeter, docked && DockNotice)) + StringTable.GetEntry69());
+                browser.CoreWebView2.ExecuteScriptAsync(StringTable.GetEntry68() + json.Serialize(new DockLook<int, int, int, int, int, bool, bool, bool, bool, bool>(dockEdge, bounds.Width, bounds.Height, center.X, center.Y, dockPreview, DockExpanded, dockShowProgress, docked && DockMeter, docked && DockNotice)) + StringTable.GetEntry69());
             }
             if (reposition && docked)
             {
