@@ -546,7 +546,7 @@ namespace App.Downloads
         {
             if (view == StringTable.GetEntry93() && !transferring)
             {
-                double dx = point.X - (screenLeft + 40), dy = point.Y - (screenTop + 40);
+                double dx = point.X - (screenLeft + PanelFaceCenter), dy = point.Y - (screenTop + PanelFaceCenter);
                 double outer = Math.Sqrt(dx * dx + dy * dy) - 30;
                 dx = Math.Abs(point.X - (screenLeft + 18 + (screenWidth - 18) / 2)) - ((screenWidth - 18) / 2 - 22);
                 dy = Math.Abs(point.Y - (screenTop + 18 + (screenHeight - 18) / 2)) - ((screenHeight - 18) / 2 - 22);
@@ -619,9 +619,9 @@ namespace App.Downloads
                 if (allowCentered)
                 {
                     Rectangle area = GetWorkAreaAt(next);
-                    // The anchor is offset by 6 px and clamped so a window of size OrbSize stays inside
+                    // The anchor is offset by PanelBallOffset and clamped so a window of size OrbSize stays inside
                     // the work area.
-                    anchor = new Point(Math.Max(area.Left, Math.Min(area.Right - OrbSize, next.X + 6)), Math.Max(area.Top, Math.Min(area.Bottom - OrbSize, next.Y + 6)));
+                    anchor = new Point(Math.Max(area.Left, Math.Min(area.Right - OrbSize, next.X + PanelBallOffset)), Math.Max(area.Top, Math.Min(area.Bottom - OrbSize, next.Y + PanelBallOffset)));
                 }
                 WriteDataFile(StringTable.GetEntry79(), anchor.X + StringTable.GetEntry71() + anchor.Y);
             }

@@ -259,10 +259,10 @@ namespace App.Downloads
         internal static int NearestDockEdge(Rectangle area, Point point)
         {
             int nearest = 0;
-            // Starting at 41 means an edge wins only when the point is at most 40 pixels away, the
-            // same as DockEntryDistance. Zero is returned when no edge is that close, and on a tie
-            // the lower-numbered edge wins.
-            int best = 41;
+            // Starting one past DockEntryDistance means an edge wins only when the point is at most
+            // that far away. Zero is returned when no edge is that close, and on a tie the
+            // lower-numbered edge wins.
+            int best = DockEntryDistance + 1;
             for (int edge = 1; edge <= 4; edge++)
             {
                 int distance = DistanceToEdge(area, point, edge);
